@@ -1,0 +1,22 @@
+using Finkit.ManicTime.Client.Plugins;
+using Finkit.ManicTime.Common.Servers.Repositories;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Shared.AppSettings;
+
+namespace ClientPlugins.Timelines.ExchangeCalendar {
+    public partial class ExchangeCalendarActivityFetcher : IActivityFetcher {
+        public ExchangeCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalenderService, IPE iIpe, GlobalAppSettings globalAppSettings) {
+            appSettings = globalAppSettings;
+            calendarService = office365CalenderService;
+            iTimelineEntityFactory = timelineEntityFactory;
+            office365Credentials = credentials;
+            ipe = iIpe;
+        }
+
+        private readonly ITimelineEntityFactory iTimelineEntityFactory;
+        private readonly Office365Credentials office365Credentials;
+        private readonly Office365CalendarService calendarService;
+        private readonly IPE ipe;
+        private readonly GlobalAppSettings appSettings;
+    }
+}

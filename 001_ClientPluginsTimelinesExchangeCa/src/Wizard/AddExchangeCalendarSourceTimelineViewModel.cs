@@ -1,0 +1,365 @@
+using System.Runtime.CompilerServices;
+using Oblatix.ManicTime.Client.Main.Views;
+using Oblatix.ManicTime.Client.Views;
+using ManicTime.Office365Calendar;
+using Oblatix.ManicTime.Common.Core;
+using Oblatix.ManicTime.Common.Localization;
+using System;
+using System.Collections.Concurrent;
+using System.Globalization;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using Oblatix.ManicTime.Common;
+using Oblatix.ManicTime.Shared.Helpers;
+using Oblatix.ManicTime.Shared.Logging;
+
+namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
+{
+    public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEditorWizardState>
+    {
+        private readonly ITimelineFactory timelineFactory;
+        private readonly Office365CalendarService office365CalenderService;
+        private readonly Office365Authentication authentication;
+        private readonly Office365Credentials credentials;
+        private bool refreshCredentialsAutomatically;
+        private DelegateCommand testConnectionCommand;
+        private string updateInterval;
+        private string title;
+        private bool connectionStatusVisible;
+        private bool isAuthSuccess;
+        private Exception error;
+        private bool noCalendarsSelectedMessageVisible;
+        private string connectionErrorHelpTopic;
+        private bool calendarListVisible;
+        private Office365CalendarViewModelItem[] calendarList;
+        private CancellationTokenSource cancellationTokenSource;
+
+        public DelegateCommand TestConnectionCommand
+        {
+            get { return testConnectionCommand; }
+            set { testConnectionCommand = value; }
+        }
+
+        public string UpdateInterval
+        {
+            get { return updateInterval; }
+            set
+            {
+                if (updateInterval == value)
+                    return;
+                updateInterval = value;
+                OnPropertyChanged(nameof(UpdateInterval));
+            }
+        }
+
+        public string Title
+        {
+            get { return title; }
+            set
+            {
+                if (title == value)
+                    return;
+                title = value;
+                OnPropertyChanged(nameof(Title));
+            }
+        }
+
+        public bool ConnectionStatusVisible
+        {
+            get { return connectionStatusVisible; }
+            set
+            {
+                if (connectionStatusVisible == value)
+                    return;
+                connectionStatusVisible = value;
+                OnPropertyChanged(nameof(ConnectionStatusVisible));
+            }
+        }
+
+        public bool IsAuthSuccess
+        {
+            get { return isAuthSuccess; }
+            set
+            {
+                if (isAuthSuccess == value)
+                    return;
+                isAuthSuccess = value;
+                OnPropertyChanged(nameof(IsAuthSuccess));
+            }
+        }
+
+        public Exception Error
+        {
+            get { return error; }
+            set
+            {
+                if (error == value)
+                    return;
+                error = value;
+                OnPropertyChanged(nameof(Error));
+            }
+        }
+
+        public bool NoCalendarsSelectedMessageVisible
+        {
+            get { return noCalendarsSelectedMessageVisible; }
+            set
+            {
+                if (noCalendarsSelectedMessageVisible == value)
+                    return;
+                noCalendarsSelectedMessageVisible = value;
+                OnPropertyChanged(nameof(NoCalendarsSelectedMessageVisible));
+            }
+        }
+
+
+        public string ConnectionErrorHelpTopic
+        {
+            get { return connectionErrorHelpTopic; }
+            set
+            {
+                if (connectionErrorHelpTopic == value)
+                    return;
+                connectionErrorHelpTopic = value;
+                OnPropertyChanged(nameof(ConnectionErrorHelpTopic));
+            }
+        }
+
+        public bool CalendarListVisible
+        {
+            get { return calendarListVisible; }
+            set
+            {
+                if (calendarListVisible == value)
+                    return;
+                calendarListVisible = value;
+                OnPropertyChanged(nameof(CalendarListVisible));
+            }
+        }
+
+        public Office365CalendarViewModelItem[] CalendarList
+        {
+            get { return calendarList; }
+            set
+            {
+                if (calendarList == value)
+                    return;
+                calendarList = value;
+                OnPropertyChanged(nameof(CalendarList));
+            }
+        }
+
+        public AddExchangeCalendarSourceTimelineViewModel(ITimelineFactory timelineFactory,
+            Office365Credentials credentials, Office365Authentication authentication,
+            Office365CalendarService office365CalenderService)
+        {
+            this.timelineFactory = timelineFactory;
+            this.credentials = credentials;
+            this.authentication = authentication;
+            this.office365CalenderService = office365CalenderService;
+            Name = Translation.Current["Timelines/ExchangeCalendar"];
+            Title = Translation.Current["Timelines/ExchangeCalendar"];
+            UpdateInterval = "600";
+            HelpTopic = WebTopics.HelpAddExchangeTimeline;
+            IsAuthSuccess = false;
+            TestConnectionCommand = new DelegateCommand(TestConnection) { CanExecute = true };
+            ConnectionErrorHelpTopic = WebTopics.AuthenticationIssues;
+        }
+
+        public override void OnViewLoaded(bool isReloaded)
+        {
+            base.OnViewLoaded(isReloaded);
+
+            if (State.EditedTimeline != null)
+            {
+                var editedTimeline = (ExchangeCalendarTimeline) State.EditedTimeline;
+                Title = string.IsNullOrEmpty(State.EditedTimeline.DisplayName)
+                    ? Translation.Current["Timelines/ExchangeCalendar_Default"]
+                    : State.EditedTimeline.DisplayName;
+                UpdateInterval = State.EditedTimeline.UpdateInterval.TotalSeconds.ToString(CultureInfo.InvariantCulture);
+
+                if (editedTimeline.AccessToken != null)
+                {
+                    credentials.SetGlobalCredentialsFromTimelineOptions(editedTimeline);
+                }
+
+                refreshCredentialsAutomatically = true;
+                TestConnection();
+                TestConnectionCommand.CanExecute = false;
+            }
+        }
+
+        private async void TestConnection()
+        {
+            ConnectionStatusVisible = false;
+            NoCalendarsSelectedMessageVisible = false;
+            Error = null;
+
+            try
+            {
+                IsRefreshing = true;
+
+                cancellationTokenSource = new CancellationTokenSource();
+                ShowCancelButton = true;
+                await authentication.RefreshTokenSilentlyAsync(!refreshCredentialsAutomatically,
+                    cancellationTokenSource.Token).ConfigureAwait(false);
+
+                await GetCalendars().ConfigureAwait(false);
+                IsAuthSuccess = true;
+            }
+            catch (Exception ex)
+            {
+                ApplicationLog.WriteError(ex);
+                ConnectionStatusVisible = true;
+                Error = ex;
+                Application.Current.Dispatcher.Invoke(() => EnableTestConnectionButton());
+                IsAuthSuccess = false;
+                CalendarListVisible = false;
+            }
+            finally
+            {
+                ShowCancelButton = false;
+                IsRefreshing = false;
+                cancellationTokenSource = null;
+            }
+        }
+
+        private async Task GetCalendars()
+        {
+            CalendarList = await office365CalenderService.GetCalendarViewModelItems();
+            var editedTimeline = (ExchangeCalendarTimeline) State.EditedTimeline;
+            if (editedTimeline != null && editedTimeline.SelectedCalendars != null)
+            {
+                CalendarList.Each(a =>
+                {
+                    if (editedTimeline.SelectedCalendars.Contains(a.Id))
+                        a.IsChecked = true;
+                });
+            }
+
+            CalendarListVisible = true;
+        }
+
+        public override Task<bool> CanMoveToNextPage()
+        {
+            return Task.Run(() =>
+                Application.Current.Dispatcher.Invoke(() =>
+                {
+                    if (string.IsNullOrEmpty(UpdateInterval) ||
+                        !int.TryParse(UpdateInterval, out var updateIntervalVal))
+                    {
+                        UpdateInterval = "600";
+                    }
+
+                    if (CheckFormValues())
+                    {
+                        return true;
+                    }
+
+                    ConnectionStatusVisible = !NoCalendarsSelectedMessageVisible;
+
+                    return false;
+                })
+            );
+        }
+
+        private bool CheckFormValues()
+        {
+            try
+            {
+                var a = State.EditedTimeline == null
+                    ? (ExchangeCalendarTimeline) timelineFactory.Create("ExchangeCalendar", "ExchangeCalendar")
+                    : (ExchangeCalendarTimeline) State.EditedTimeline;
+                if (State.EditedTimeline == null)
+                {
+                    a.SourceTypeName = "ExchangeCalendar";
+                }
+
+                a.DisplayName = string.IsNullOrEmpty(Title) ? Translation.Current["Timelines/ExchangeCalendar"] : Title;
+                a.UpdateInterval = TimeSpan.FromSeconds(string.IsNullOrEmpty(UpdateInterval)
+                    ? 600
+                    : int.Parse(UpdateInterval));
+                a.Color = this.GetColorOrDefault();
+                a.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(credentials.ValidUntilUtc);
+                a.SerializedTokenCacheFormat = credentials.SerializedTokenCacheFormat;
+                a.AccessToken = credentials.AccessToken;
+                ((ConcurrentDictionary<string, object>) a.Properties).TryRemove("RemovedPropertyKey1", out _);
+                ((ConcurrentDictionary<string, object>) a.Properties).TryRemove("RemovedPropertyKey2", out _);
+                if (credentials.SerializedTokenCache != null)
+                {
+                    a.SerializedTokenCache = credentials.SerializedTokenCache.Select(x => (int) x).ToArray();
+                }
+
+                a.SourceAddress = "";
+
+                var selectedCalendars = CalendarList.Where(x => x.IsChecked).ToArray();
+                if (!selectedCalendars.Any())
+                {
+                    ViewHelper.ShowMessage(Application.Current.MainWindow,
+                        Translation.Current["Timelines/Exchange/SelectCalendarsTitle"],
+                        Translation.Current["Timelines/Exchange/SelectCalendarsMessage"],
+                        MessageButtons.Ok);
+                    NoCalendarsSelectedMessageVisible = true;
+                    return false;
+                }
+
+                NoCalendarsSelectedMessageVisible = false;
+                a.SelectedCalendars = selectedCalendars.Select(x => x.Id).ToArray();
+
+                if (State.EditedTimeline == null)
+                {
+                    State.AddTimeline(a);
+                }
+                else
+                {
+                    State.UpdateTimeline(a);
+                }
+
+                return true;
+            }
+            catch (Exception ex)
+            {
+                IsAuthSuccess = false;
+                Error = ex;
+            }
+
+            return false;
+        }
+
+        public override WizardModel<TimelineEditorWizardState> GetNextPage()
+        {
+            return null;
+        }
+
+        public override bool IsLastPage => true;
+
+        protected override void OnCancel()
+        {
+            if (cancellationTokenSource == null)
+            {
+                return;
+            }
+
+            cancellationTokenSource.Cancel();
+            cancellationTokenSource.Dispose();
+
+            OnCloseRequested(MessageButtons.Cancel);
+        }
+
+
+        private int GetColorOrDefault()
+        {
+            return State.EditedTimeline != null
+                ? ((ExchangeCalendarTimeline) State.EditedTimeline).Color
+                : Oblatix.ManicTime.Shared.Helpers.ColorHelper.RgbValuesToColor(255, 0, 179);
+        }
+
+
+        private bool EnableTestConnectionButton()
+        {
+            return TestConnectionCommand.CanExecute = true;
+        }
+    }
+}

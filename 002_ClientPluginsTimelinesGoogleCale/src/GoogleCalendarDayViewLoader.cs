@@ -1,0 +1,60 @@
+using Oblatix.ManicTime.Client.Views.DayView;
+using Oblatix.ManicTime.Plugins;
+using Oblatix.ManicTime.Plugins.Activities;
+using Oblatix.ManicTime.Plugins.Folders;
+using Oblatix.ManicTime.Plugins.Groups;
+using Oblatix.ManicTime.Plugins.Timelines;
+using Oblatix.ManicTime.Plugins.Utils;
+using Oblatix.ManicTime.Shared.Helpers;
+
+namespace ClientPlugins.Timelines.GoogleCalendar;
+
+public class GoogleCalendarDayViewLoader : IDayViewLoader
+{
+    private readonly ITimelineEntityFactory mTimelineEntityFactory;
+    private readonly GoogleCalendarImporter mGoogleCalendarImporter;
+
+    public GoogleCalendarDayViewLoader(
+        ITimelineEntityFactory timelineEntityFactory,
+        GoogleCalendarImporter googleCalendarImporter)
+    {
+        mTimelineEntityFactory = timelineEntityFactory;
+        mGoogleCalendarImporter = googleCalendarImporter;
+    }
+
+    public void BeginLoad(
+        Dictionary<Timeline, object> timelinesWithTimestamps,
+        DateTime fromLocalTime,
+        DateTime toLocalTime,
+        Action<Dictionary<Timeline, DayViewLoadResult>, Exception> onLoadComplete) =>
+        ThreadHelper.QueueUserWorkItem(() =>
+        {
+            try
+            {
+                foreach (var timeline in timelinesWithTimestamps.Keys)
+                {
+                    try
+                    {
+                        onLoadComplete(new[]{timeline}.ToDictionary(_ => _, _ => new DayViewLoadResult(
+                            mGoogleCalendarImporter.GetEvents(
+                                ((GoogleCalendarTimeline) _).TimelineKey,
+                                () => mTimelineEntityFactory.Create<Group>(timeline),
+                                () => mTimelineEntityFactory.Create<Activity>(timeline),
+                                ((GoogleCalendarTimeline) _).CalendarsToShow,
+                                fromLocalTime,
+                                toLocalTime),
+                            new Folder[0],
+                            null)), null);
+                    }
+                    catch (Exception timelineException)
+                    {
+                        onLoadComplete(new[]{timeline}.ToDictionary(_ => _, _ => (DayViewLoadResult)null), timelineException);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(_ => _, _ => (DayViewLoadResult)null), ex);
+            }
+        });
+}

@@ -1,0 +1,34 @@
+using Oblatix.ManicTime.Plugins.Timelines;
+using Oblatix.ManicTime.Shared.Plugins;
+
+namespace ClientPlugins.Timelines.GoogleCalendar;
+
+[Plugin]
+public class GoogleCalendarPlugin
+{
+    public const string SourceTypeName = "ManicTime/GoogleCalendar";
+    public const string TimelineTypeName = "ManicTime/GoogleCalendar";
+    private const string DisplayNameKey = "ManicTime.Plugin.GoogleCalendar.Name";
+
+    public TimelineType GetTimelineType()
+    {
+        TimelineType timelineType = null;
+        timelineType = new TimelineType(
+            nameof(GoogleCalendarPlugin),
+            SourceTypeName,
+            TimelineTypeName,
+            DisplayNameKey,
+            () => new GoogleCalendarTimeline(
+                timelineType,
+                "ManicTime/Trigger",
+                "Google Calendar",
+                tld =>
+                    tld.TimelineType
+                        .GetDefaultDisplayName
+                        .Invoke()));
+
+        timelineType.TimelineTypeSource.MasterPluginGuid = SourceTypeName;
+        timelineType.GetFolderSelectors = (_, translator) => [("day", translator.GetTranslation("ManicTime.GoogleCalendar.Day")), ("calendar", translator.GetTranslation("ManicTime.GoogleCalendar.Calendar")), ("event", translator.GetTranslation("ManicTime.GoogleCalendar.Event"))];
+        return timelineType;
+    }
+}

@@ -1,0 +1,130 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Common.Logging;
+using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.Helpers;
+using Google.Apis.Auth.OAuth2;
+using Google.Apis.Calendar.v3;
+using Google.Apis.Calendar.v3.Data;
+using Google.Apis.Services;
+using Google.Apis.Util.Store;
+using ManicTime.GoogleCalendar;
+using ColorConverter = System.Windows.Media.ColorConverter;
+using Color = System.Windows.Media.Color;
+using MediaColor = System.Windows.Media.Color;
+using SystemColor = System.Drawing.Color;
+using SolidColorBrush = System.Windows.Media.SolidColorBrush;
+using ClientPlugins.Timelines.GoogleCalendar.Properties;
+
+
+namespace ClientPlugins.Timelines.GoogleCalendar
+{
+    public class GoogleCalendarService
+    {
+        private readonly FileDataStore _fileDataStore;
+        private readonly string _clientSecret;
+        private readonly string _clientId;
+
+        public GoogleCalendarService(string keyPath)
+        {
+            _clientSecret = Resources.ClientSecret;
+            _clientId = Resources.ClientId;
+
+            _fileDataStore = new FileDataStore(keyPath, true);
+        }
+
+        public async Task<UserCredential> GetCredentialsAsync(string timelineKey, CancellationToken cancellationToken)
+        {
+            try
+            {
+                var clientSecrets = new ClientSecrets
+                {
+                    ClientId = _clientId,
+                    ClientSecret = _clientSecret
+                };
+
+                var scopes = new[] { CalendarService.Scope.CalendarReadonly };
+
+                // authorize calendar client
+                var credentials = await GoogleWebAuthorizationBroker.AuthorizeAsync(clientSecrets, scopes, timelineKey, cancellationToken, _fileDataStore).ConfigureAwait(false);
+
+                return credentials;
+            }
+            catch (ArgumentException)
+            {
+                throw new Exception(Resources.ClientSecretsMissing);
+            }
+        }
+
+        public async Task<CalendarEventGroup[]> GetCalendarEvents(string timelineKey, DateTime from, DateTime to, string[] calendarIds)
+        {
+            if (CalendarColors == null)
+            {
+                await LoadColorsAsync(timelineKey);
+            }
+
+            CalendarService calendarService =
+                await this.GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
+            CalendarEventGroup[] calendarEventForTimeLines = await GoogleApiService.GetCalendarEventsAsync(calendarService, from, to, calendarIds, CalendarColors).ConfigureAwait(false);
+
+            return calendarEventForTimeLines;
+        }
+
+        private async Task<CalendarService> GetCalendarServiceAsync(string timelineKey)
+        {
+            UserCredential credentials = await GetCredentialsAsync(timelineKey, CancellationToken.None);
+
+            var service = new CalendarService(new BaseClientService.Initializer
+            {
+                HttpClientInitializer = credentials,
+                ApplicationName = Resources.GoogleCalendarApplicationName,
+            });
+
+            return service;
+        }
+
+        public async Task<GoogleCalendarListItem[]> GetCalendarList(string timelineKey)
+        {
+            CalendarService calendarService = await this.GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
+
+            var googleCalendarItems = (await GoogleApiService.GetCalendarListAsync(calendarService)).Items.Select(item => this.CreateGoogleCalendarListItem(item)).ToArray();
+
+            return googleCalendarItems;
+        }
+
+        private async Task LoadColorsAsync(string timelineKey)
+        {
+            CalendarService calendarService = await this.GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
+
+            this.CalendarColors = await GoogleApiService.GetColorsAsync(calendarService);
+        }
+
+        private GoogleCalendarListItem CreateGoogleCalendarListItem(CalendarListEntry calendarListEntry)
+        {
+            var listItem = new GoogleCalendarListItem
+            {
+                IsChecked = false,
+                Summary = calendarListEntry.Summary,
+                Id = calendarListEntry.Id,
+                Description = calendarListEntry.Description,
+                BackgroundColor = new SolidColorBrush(ConvertToManicColor(ColorHelper.ToArgb(calendarListEntry.BackgroundColor))),
+            };
+
+            return listItem;
+        }
+
+        private MediaColor ConvertToManicColor(int color)
+        {
+            SystemColor systemColor = SystemColor.FromArgb(color);
+
+            return MediaColor.FromArgb(systemColor.A, systemColor.R, systemColor.G, systemColor.B);
+        }
+
+        public IDictionary<string, ColorDefinition> CalendarColors { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Mtc.Commands
+{
+    public interface ICommand
+    {
+        CommandResult Execute(string[] args);
+    }
+}

@@ -1,0 +1,9 @@
+namespace Mtc.Commands.StartStopwatch
+{
+    internal enum StartStopwatchMode
+    {
+        Stopwatch,
+        Timer,
+        Pomodoro
+    }
+}

@@ -1,0 +1,18 @@
+using JetBrains.Annotations;
+
+using ManicTime;
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Plugins.BluebeamRevu
+{
+    [UsedImplicitly]
+    public class BluebeamRevuPluginServiceConfigurator : IServiceConfigurator
+    {
+        public void ConfigureServices(IServiceCollection services)
+        {
+            services.AddSingleton<IDocumentRetreiver, BluebeamRevuRetriever>();
+        }
+    }
+}
