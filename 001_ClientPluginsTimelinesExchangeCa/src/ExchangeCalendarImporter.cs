@@ -1,9 +1,9 @@
 using Exchange365WS;
-using Oblatix.ManicTime.Plugins.Activities;
-using Oblatix.ManicTime.Plugins.Groups;
-using Oblatix.ManicTime.Shared.DayStartShifting;
-using Oblatix.ManicTime.Shared.Helpers;
-using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Shared.DayStartShifting;
+using Finkit.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Reporting.ActivityReport;
 using ManicTime.Office365Calendar;
 using ManicTime.Office365Calendar.Models;
 
@@ -33,7 +33,7 @@ public static class ExchangeCalendarImporter
             return GetEvents(getNewActivity, getNewGroup, (office365CalenderService.GetSelectedCalendarsWithItems(from.AddDays(-1), to.AddDays(1), timeline)).ToArrayAsync().Result, from, to, dayStartShift, office365CalenderService.GetTimezoneSetting(timeline).Result, timeline.SelectedCalendars.IsNullOrEmpty());
         }
 
-        throw new Exception(Oblatix.ManicTime.Common.Strings.ExchangeTimelineTypeAccessTokenMissing);
+        throw new Exception(Finkit.ManicTime.Common.Strings.ExchangeTimelineTypeAccessTokenMissing);
     }
 
     private static Activity[] GetEvents(
@@ -77,9 +77,9 @@ public static class ExchangeCalendarImporter
                 activity.SourceId = item.Id;
                 activity.DisplayName = item.Subject + (string.IsNullOrEmpty(item.Location?.DisplayName)
                     ? ""
-                    : Oblatix.ManicTime.Common.Strings.ExchangeTimelineLocation + item.Location.DisplayName + "'") + (item.Categories != null &&
+                    : Finkit.ManicTime.Common.Strings.ExchangeTimelineLocation + item.Location.DisplayName + "'") + (item.Categories != null &&
                     item.Categories.Count > 0
-                    ? Oblatix.ManicTime.Common.Strings.ExchangeTimelineCategory + string.Join(",", item.Categories) + ")"
+                    ? Finkit.ManicTime.Common.Strings.ExchangeTimelineCategory + string.Join(",", item.Categories) + ")"
                     : "");
                 string subject = item.Subject;
                 activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(subject);
@@ -108,10 +108,10 @@ public static class ExchangeCalendarImporter
 
     private static Group SetDefaultDisplayForCalendar(this Group group)
     {
-        group.DisplayName = Oblatix.ManicTime.Common.Strings.ExchangeDefaultCalendarGroupDisplayName;
+        group.DisplayName = Finkit.ManicTime.Common.Strings.ExchangeDefaultCalendarGroupDisplayName;
         group.DisplayKey = group.DisplayName;
         group.Color = ColorHelper.RgbValuesToColor(244, 178, 125);
-        group.SourceId = Oblatix.ManicTime.Common.Strings.ExchangeDefaultCalendarGroupDisplayName;
+        group.SourceId = Finkit.ManicTime.Common.Strings.ExchangeDefaultCalendarGroupDisplayName;
 
         return group;
     }
@@ -138,9 +138,9 @@ public static class ExchangeCalendarImporter
         var activities = new List<Activity>();
         Group group = getNewGroup();
         group.Color = ColorHelper.RgbValuesToColor(244, 178, 125);
-        group.DisplayName = Oblatix.ManicTime.Common.Strings.ExchangeDefaultCalendarGroupDisplayName;
+        group.DisplayName = Finkit.ManicTime.Common.Strings.ExchangeDefaultCalendarGroupDisplayName;
         group.DisplayKey = group.DisplayName;
-        group.SourceId = Oblatix.ManicTime.Common.Strings.ExchangeDefaultCalendarGroupDisplayName;
+        group.SourceId = Finkit.ManicTime.Common.Strings.ExchangeDefaultCalendarGroupDisplayName;
 
         for(int itemIndex = 0; itemIndex < items.Length; itemIndex++)
         {
@@ -156,10 +156,10 @@ public static class ExchangeCalendarImporter
             activity.DisplayName = item.Subject +
                                    (string.IsNullOrEmpty(item.Location)
                                        ? ""
-                                       : Oblatix.ManicTime.Common.Strings.ExchangeTimelineLocation + item.Location + @"')") + (
+                                       : Finkit.ManicTime.Common.Strings.ExchangeTimelineLocation + item.Location + @"')") + (
                                        item.Categories == null || item.Categories.Length == 0
                                            ? ""
-                                           : Oblatix.ManicTime.Common.Strings.ExchangeTimelineCategory + string.Join(" ", item.Categories) + ")");
+                                           : Finkit.ManicTime.Common.Strings.ExchangeTimelineCategory + string.Join(" ", item.Categories) + ")");
             string subject = item.Subject;
             activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(subject);
             activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(subject);

@@ -1,10 +1,10 @@
-using Oblatix.ManicTime.Client;
-using Oblatix.ManicTime.Client.ActivityTimelines;
-using Oblatix.ManicTime.Plugins;
-using Oblatix.ManicTime.Plugins.Activities;
-using Oblatix.ManicTime.Plugins.Timelines;
-using Oblatix.ManicTime.Shared.Plugins;
-using Oblatix.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+using Finkit.ManicTime.Client;
+using Finkit.ManicTime.Client.ActivityTimelines;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.Plugins;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar;
 
@@ -44,8 +44,8 @@ public class ExchangeCalendarPlugin
 
         sourceTypeRegistry.RegisterSourceType(new SourceType(
                                                                   ExchangeCalendarLoaderPluginConstants.SourceTypeName,
-            () => translator.GetTranslation(Oblatix.ManicTime.Common.TranslationKeys.LegacyExchangeCalendarName)
+            () => translator.GetTranslation(Finkit.ManicTime.Common.TranslationKeys.LegacyExchangeCalendarName)
                                                 , 1)
-            .WithHelpTopic(Oblatix.ManicTime.Common.WebTopics.HelpAddExchangeTimeline).WithIcon32Path("settings.exchangeCalendar32.ico").WithGetDescription(() => translator.GetTranslation(Oblatix.ManicTime.Common.TranslationKeys.LegacyExchangeCalendarHelp)));
+            .WithHelpTopic(Finkit.ManicTime.Common.WebTopics.HelpAddExchangeTimeline).WithIcon32Path("settings.exchangeCalendar32.ico").WithGetDescription(() => translator.GetTranslation(Finkit.ManicTime.Common.TranslationKeys.LegacyExchangeCalendarHelp)));
     }
 }

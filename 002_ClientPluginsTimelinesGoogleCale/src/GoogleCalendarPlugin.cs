@@ -1,5 +1,5 @@
-using Oblatix.ManicTime.Plugins.Timelines;
-using Oblatix.ManicTime.Shared.Plugins;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.Plugins;
 
 namespace ClientPlugins.Timelines.GoogleCalendar;
 

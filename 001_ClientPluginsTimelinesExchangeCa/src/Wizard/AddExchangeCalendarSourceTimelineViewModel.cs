@@ -1,9 +1,9 @@
 using System.Runtime.CompilerServices;
-using Oblatix.ManicTime.Client.Main.Views;
-using Oblatix.ManicTime.Client.Views;
+using Finkit.ManicTime.Client.Main.Views;
+using Finkit.ManicTime.Client.Views;
 using ManicTime.Office365Calendar;
-using Oblatix.ManicTime.Common.Core;
-using Oblatix.ManicTime.Common.Localization;
+using Finkit.ManicTime.Common.Core;
+using Finkit.ManicTime.Common.Localization;
 using System;
 using System.Collections.Concurrent;
 using System.Globalization;
@@ -11,9 +11,9 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using Oblatix.ManicTime.Common;
-using Oblatix.ManicTime.Shared.Helpers;
-using Oblatix.ManicTime.Shared.Logging;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Logging;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 {
@@ -353,7 +353,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         {
             return State.EditedTimeline != null
                 ? ((ExchangeCalendarTimeline) State.EditedTimeline).Color
-                : Oblatix.ManicTime.Shared.Helpers.ColorHelper.RgbValuesToColor(255, 0, 179);
+                : Finkit.ManicTime.Shared.Helpers.ColorHelper.RgbValuesToColor(255, 0, 179);
         }
 
 

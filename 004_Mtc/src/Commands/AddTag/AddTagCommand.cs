@@ -6,11 +6,10 @@ using Finkit.ManicTime.Common.Messaging;
 using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Logging;
-using Mtc.Utilities;
 
 namespace Mtc.Commands.AddTag
 {
-    [Command(Info, Help, null, "Tagging...", true, false, new Type[] { })]
+    [Command(Info, Help, null, "Tagging...", true, false, new Type[] { }, CanCancel = true)]
     public class AddTagCommand : ICommand
     {
         public const string InputDateTimeFormat = "yyyy-MM-ddTHH:mm:ss";

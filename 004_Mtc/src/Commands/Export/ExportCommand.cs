@@ -17,7 +17,8 @@ namespace Mtc.Commands.Export
         Help,
         null,
         "Exporting...",
-        startMessageBus: true)]
+        startMessageBus: true,
+        CanCancel = true)]
     public class ExportCommand : ICommand
     {
         public bool CanCancel => true;

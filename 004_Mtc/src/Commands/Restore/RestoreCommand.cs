@@ -1,11 +1,11 @@
 using System.IO.Compression;
-using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Helpers;
-using Oblatix.ManicTime.Shared.Logging;
-using Oblatix.ManicTime.Shared.Screenshots;
-using Oblatix.ManicTime.Shared.Screenshots.Storage;
-using Oblatix.ManicTime.Shared.Screenshots.Storage.Events;
+using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Logging;
+using Finkit.ManicTime.Shared.Screenshots;
+using Finkit.ManicTime.Shared.Screenshots.Storage;
+using Finkit.ManicTime.Shared.Screenshots.Storage.Events;
 
 namespace Mtc.Commands.Restore
 {

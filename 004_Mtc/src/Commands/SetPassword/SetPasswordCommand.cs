@@ -1,8 +1,8 @@
-using Oblatix.ManicTime.Common.Servers.Repositories;
-using Oblatix.ManicTime.Common.UserSettings;
-using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.DatabaseEncryption;
-using Oblatix.ManicTime.Shared.Logging;
+using Finkit.ManicTime.Common.Servers.Repositories;
+using Finkit.ManicTime.Common.UserSettings;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DatabaseEncryption;
+using Finkit.ManicTime.Shared.Logging;
 
 namespace Mtc.Commands.SetPassword
 {

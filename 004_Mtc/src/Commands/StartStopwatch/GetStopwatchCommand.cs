@@ -10,7 +10,7 @@ using Finkit.ManicTime.Shared.Logging;
 
 namespace Mtc.Commands.StartStopwatch
 {
-    [Command(Info, Help, ShowInMenu = true)]
+    [Command(Info, Help, ShowInMenu = true, CanCancel = true)]
     public class GetStopwatchCommand : ICommand
     {
         private readonly MessageClient _messageClient;

@@ -11,7 +11,7 @@ using Finkit.ManicTime.Shared.Logging;
 
 namespace Mtc.Commands.StartStopwatch
 {
-    [Command(Info, Help, ShowInMenu = true, OutputIfStarted = "Starting stopwatch...")]
+    [Command(Info, Help, ShowInMenu = true, OutputIfStarted = "Starting stopwatch...", CanCancel = true)]
     public class StartStopwatchCommand : ICommand
     {
         private readonly MessageClient _messageClient;

@@ -1,12 +1,12 @@
-using Oblatix.ManicTime.Common.ActiveTags.Messaging;
-using Oblatix.ManicTime.Common.Messaging;
-using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Logging;
+using Finkit.ManicTime.Common.ActiveTags.Messaging;
+using Finkit.ManicTime.Common.Messaging;
+using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.Logging;
 
 namespace Mtc.Commands.StartStopwatch
 {
-	[Command("Stops started stopwatch", "Usage: mtc stopstopwatch\n", null, "Stopping stopwatch...", true, false, new Type[] { })]
+	[Command("Stops started stopwatch", "Usage: mtc stopstopwatch\n", null, "Stopping stopwatch...", true, false, new Type[] { }, CanCancel = true)]
 	public class StopStopwatchCommand : ICommand
 	{
 		public bool CanCancel                            => true;
