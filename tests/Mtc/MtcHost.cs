@@ -4,14 +4,17 @@ using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Common.UserSettings;
 using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DatabaseEncryption;
 using Finkit.ManicTime.Shared.Ioc.Autofac;
 using Finkit.ManicTime.Shared.Logging;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders;
 using Finkit.ManicTime.Shared.StartupServices;
 using Finkit.ManicTime.Tracker.Main;
 using ManicTime.Client;
+using Microsoft.Data.Sqlite;
 using Mtc;
 using Mtc.Commands;
+using Mtc.Helpers;
 using Mtc.Outputs;
 
 namespace Tests.Mtc;
@@ -37,6 +40,26 @@ public sealed class MtcHost : IDisposable, IOutput
     public string DataDir => Settings.GetSnapshot().DataDir();
 
     public string Text => string.Join("\n", _lines);
+
+    public string DatabasePath => Path.Combine(DataDir, "ManicTimeCore.db");
+
+    /// <summary>Creates a database with one row that tells it apart.</summary>
+    public static void CreateDatabase(string path, string content, string password = null)
+    {
+        using var connection = SqliteDatabase.Open(path, password, SqliteOpenMode.ReadWriteCreate);
+        using var command = connection.CreateCommand();
+        command.CommandText = "CREATE TABLE Content (Value TEXT); INSERT INTO Content VALUES ($value)";
+        command.Parameters.AddWithValue("$value", content);
+        command.ExecuteNonQuery();
+    }
+
+    public static string ReadDatabase(string path, string password = null)
+    {
+        using var connection = SqliteDatabase.Open(path, password);
+        using var command = connection.CreateCommand();
+        command.CommandText = "SELECT Value FROM Content";
+        return (string)command.ExecuteScalar();
+    }
 
     public CommandResult Run(params string[] args)
     {
@@ -69,8 +92,8 @@ public sealed class MtcHost : IDisposable, IOutput
             temporaryDirectory,
             Path.Combine(databaseDirectory, "ManicTimeCore.db"),
             Path.Combine(databaseDirectory, "ManicTimeReports.db"),
-            Path.Combine(temporaryDirectory, "ManicTimeCore.db." + commandName),
-            Path.Combine(temporaryDirectory, "ManicTimeReports.db." + commandName),
+            PathGenerator.GetNextFreeFilePath(Path.Combine(temporaryDirectory, "ManicTimeCore.db"), "." + commandName),
+            PathGenerator.GetNextFreeFilePath(Path.Combine(temporaryDirectory, "ManicTimeReports.db"), "." + commandName),
             snapshot.LogsDir(),
             File.Exists(Path.Combine(databaseDirectory, "ManicTimeCore.db")),
             File.Exists(Path.Combine(databaseDirectory, "ManicTimeReports.db")),
