@@ -1,0 +1,59 @@
+using System.Globalization;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Common.Startup;
+using Finkit.ManicTime.Shared.AppSettings;
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+using ManicTime.Client.Tracker.Win;
+
+namespace Example;
+
+public static class Program
+{
+    private static readonly Dictionary<string, Type> Parts = new(StringComparer.OrdinalIgnoreCase)
+    {
+        ["autocad"] = typeof(Plugins.AutoCAD.AutoCADRetriever),
+    };
+
+    public static int Main(string[] args)
+    {
+        if (args.Length < 2 || !Parts.TryGetValue(args[0], out var partType) || args[1] is not ("document" or "calendar"))
+        {
+            Console.WriteLine("usage: example <part> document <process name> \"<window title>\" [<product major version>] [<process id>] [<window handle>]");
+            Console.WriteLine("       example <part> calendar <timeline properties file> <from date> <to date>");
+            Console.WriteLine("parts: " + string.Join(", ", Parts.Keys));
+            return 1;
+        }
+
+        var app = AppInitializer.Initialize(args, "Example", new DynamicSettings(), () => new Rd().G());
+        RegisterRunningPrograms();
+        var contentDir = Environment.GetEnvironmentVariable("PLUGIN_CONTENT_DIR")
+                         ?? Path.Combine(app.AppSettings.SettingsDirectory, "Plugins", args[0]);
+        using var host = new PluginHost(partType.Assembly, app.AppSettings, contentDir);
+
+        var application = new ApplicationInfo
+        {
+            ProcessName = args.ElementAtOrDefault(2),
+            WindowTitle = args.ElementAtOrDefault(3),
+            ProductMajorPart = int.TryParse(args.ElementAtOrDefault(4), out var version) ? version : null,
+            ProcessId = int.TryParse(args.ElementAtOrDefault(5), out var processId) ? processId : Environment.ProcessId,
+            WindowHandle = nint.TryParse(args.ElementAtOrDefault(6), NumberStyles.Integer, CultureInfo.InvariantCulture, out var handle) ? handle : 0
+        };
+        foreach (var (retriever, document) in host.GetDocuments(application))
+        {
+            Console.WriteLine(document == null
+                ? $"{retriever}: no document"
+                : $"{retriever}: {document.DocumentGroupName} | {document.DocumentName} | {document.DocumentType}");
+        }
+
+        return 0;
+    }
+
+    /// <summary>The stand-ins of the programs that the retrievers read, from the run's environment.</summary>
+    private static void RegisterRunningPrograms()
+    {
+        if (Environment.GetEnvironmentVariable("ACAD_ACTIVE_DRAWING") is { } drawing)
+        {
+            RunningObjects.Register("AutoCAD.Application", new StandIns.AutoCAD.AcadApplication { ActiveDrawing = drawing });
+        }
+    }
+}

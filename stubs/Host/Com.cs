@@ -1,0 +1,30 @@
+// Stand-in for Windows' running object table (there is no COM here): a program's automation object is the
+// stand-in object registered for its program id; with none registered, the call fails as COM does.
+using System.Collections.Concurrent;
+using System.Runtime.InteropServices;
+
+namespace ManicTime.Client.Tracker.Win
+{
+    public static class RunningObjects
+    {
+        private static readonly ConcurrentDictionary<string, object> Objects = new(StringComparer.OrdinalIgnoreCase);
+
+        public static void Register(string progId, object instance) => Objects[progId] = instance;
+
+        public static void Unregister(string progId) => Objects.TryRemove(progId, out _);
+
+        public static object Get(string progId) => Objects.TryGetValue(progId, out var instance) ? instance : null;
+    }
+}
+
+namespace Finkit.ManicTime.Common.Win32.COM
+{
+    public static class MarshalEx
+    {
+        private const int MK_E_UNAVAILABLE = unchecked((int)0x800401E3);
+
+        public static object GetActiveObject(string progId)
+            => global::ManicTime.Client.Tracker.Win.RunningObjects.Get(progId)
+               ?? throw new COMException($"Operation unavailable ({progId} is not running).", MK_E_UNAVAILABLE);
+    }
+}
