@@ -12,6 +12,7 @@ public static class Program
     private static readonly Dictionary<string, Type> Parts = new(StringComparer.OrdinalIgnoreCase)
     {
         ["autocad"] = typeof(Plugins.AutoCAD.AutoCADRetriever),
+        ["bluebeam"] = typeof(Plugins.BluebeamRevu.BluebeamRevuRetriever),
     };
 
     public static int Main(string[] args)

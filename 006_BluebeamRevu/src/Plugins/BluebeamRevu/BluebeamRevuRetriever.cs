@@ -92,7 +92,7 @@ namespace Plugins.BluebeamRevu
                     return null;
                 }
 
-                if (!match.Success && match.Groups.Count < 2)
+                if (!match.Success || match.Groups.Count < 2)
                 {
                     return null;
                 }
