@@ -13,6 +13,7 @@ public static class Program
     {
         ["autocad"] = typeof(Plugins.AutoCAD.AutoCADRetriever),
         ["bluebeam"] = typeof(Plugins.BluebeamRevu.BluebeamRevuRetriever),
+        ["inventor"] = typeof(Plugins.AutoDeskInventor.InventorRetriever),
     };
 
     public static int Main(string[] args)
@@ -25,6 +26,20 @@ public static class Program
             return 1;
         }
 
+        try
+        {
+            return Run(args, partType);
+        }
+        catch (Exception e)
+        {
+            var cause = e.GetBaseException();
+            Console.WriteLine($"error: {cause.GetType().Name}: {cause.Message}");
+            return 2;
+        }
+    }
+
+    private static int Run(string[] args, Type partType)
+    {
         var app = AppInitializer.Initialize(args, "Example", new DynamicSettings(), () => new Rd().G());
         RegisterRunningPrograms();
         var contentDir = Environment.GetEnvironmentVariable("PLUGIN_CONTENT_DIR")

@@ -28,3 +28,14 @@ namespace Finkit.ManicTime.Common.Win32.COM
                ?? throw new COMException($"Operation unavailable ({progId} is not running).", MK_E_UNAVAILABLE);
     }
 }
+
+namespace Finkit.ManicTime.Common.Win32.COM
+{
+    /// <summary>
+    /// Stand-in for the host's dynamic COM wrapper helper. The Inventor retriever binds its member by a hidden
+    /// name (GUIDE: "Hidden strings"), so this stand-in holds no member.
+    /// </summary>
+    public static class ReflectionDynamicWrapperExtension
+    {
+    }
+}

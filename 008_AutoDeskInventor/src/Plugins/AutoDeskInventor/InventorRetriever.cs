@@ -49,6 +49,32 @@ public class InventorRetriever : DocumentRetreiverBase
     }
     private readonly Dictionary<string, DocumentInfo> documents = new Dictionary<string, DocumentInfo>();
 
+    protected override DocumentInfo GetDocumentInfo(ApplicationInfo application)
+    {
+        string processKey = application.ProcessId?.ToString() ?? string.Empty;
+        try
+        {
+            DocumentInfo documentInfo = GetActiveDocument();
+            lock (documents)
+            {
+                documents[processKey] = documentInfo;
+            }
+            return documentInfo;
+        }
+        catch (COMException exception) when ((uint)exception.ErrorCode == ComErrorCode)
+        {
+            // Inventor is busy: answer with the last document known for this process
+            lock (documents)
+            {
+                return documents.GetValueOrDefault(processKey);
+            }
+        }
+        catch (COMException)
+        {
+            return null;
+        }
+    }
+
     private static object InvokeStatic(ref CallSite<Func<CallSite, Type, object, object>> site, int nameId, Type type, object argument)
     {
         if (site == null)
