@@ -14,6 +14,7 @@ public static class Program
         ["autocad"] = typeof(Plugins.AutoCAD.AutoCADRetriever),
         ["bluebeam"] = typeof(Plugins.BluebeamRevu.BluebeamRevuRetriever),
         ["inventor"] = typeof(Plugins.AutoDeskInventor.InventorRetriever),
+        ["wmp"] = typeof(ManicTime.Client.Plugins.WindowsMediaPlayer.WindowsMediaPlayerRetreiver),
     };
 
     public static int Main(string[] args)
@@ -70,6 +71,11 @@ public static class Program
         if (Environment.GetEnvironmentVariable("ACAD_ACTIVE_DRAWING") is { } drawing)
         {
             RunningObjects.Register("AutoCAD.Application", new StandIns.AutoCAD.AcadApplication { ActiveDrawing = drawing });
+        }
+
+        if (Environment.GetEnvironmentVariable("UIA_WINDOWS_FILE") is { } windows)
+        {
+            UIAComWrapper.AutomationElement.RegisterWindows(windows);
         }
     }
 }
