@@ -13,6 +13,7 @@ public static class Program
     {
         ["autocad"] = typeof(Plugins.AutoCAD.AutoCADRetriever),
         ["bluebeam"] = typeof(Plugins.BluebeamRevu.BluebeamRevuRetriever),
+        ["customtitle"] = typeof(Plugins.CustomTitle.CustomTitleRetreiver),
         ["inventor"] = typeof(Plugins.AutoDeskInventor.InventorRetriever),
         ["wmp"] = typeof(ManicTime.Client.Plugins.WindowsMediaPlayer.WindowsMediaPlayerRetreiver),
     };

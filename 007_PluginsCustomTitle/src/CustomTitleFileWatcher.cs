@@ -6,6 +6,8 @@ namespace Plugins.CustomTitle
 {
     public class CustomTitleFileWatcher
     {
+        public const string CommentIndicator = "#";
+
         private readonly object syncRoot = new object();
 
         public event EventHandler Changed = delegate { };

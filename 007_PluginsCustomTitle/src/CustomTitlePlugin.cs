@@ -11,6 +11,8 @@ namespace Plugins.CustomTitle
         private readonly JumpListRecentFileRetriever _jumpListRecentFileRetriever;
         private readonly IDisposable _appSettingsSubscription;
         private const string EnableJumpListFileNamesSettingsKey = "enable_jumplist_file_names";
+        public const string CommonRulesFileName = "common_title_rules.json";
+        public const string LocalRulesFileName = "title_rules.json";
 
         public CustomTitlePlugin(
             GlobalAppSettings appSettings,

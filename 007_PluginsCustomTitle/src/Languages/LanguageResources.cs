@@ -1,0 +1,7 @@
+namespace Plugins.Languages
+{
+    internal static class LanguageResources
+    {
+        public const string Project = "Project";
+    }
+}
