@@ -1,7 +1,18 @@
 using System.Reflection;
+using System.Text.Json;
 using Autofac;
 using Autofac.Extensions.DependencyInjection;
+using Finkit.ManicTime.Client;
+using Finkit.ManicTime.Client.Timelines.Messaging;
+using Finkit.ManicTime.Client.Views;
+using Finkit.ManicTime.Common.Servers.Repositories;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Plugins.Utils;
+using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.ManicTimeGrammar;
 using Finkit.ManicTime.Shared.Plugins;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime;
@@ -23,6 +34,15 @@ public sealed class PluginHost : IDisposable
         services.AddSingleton(settings);
         services.AddSingleton<ILoggerFactory>(NullLoggerFactory.Instance);
         services.AddSingleton(context);
+        services.AddSingleton(new IPE(settings.KeyProvider));
+        var registry = new TimelineRegistry();
+        services.AddSingleton(registry);
+        services.AddSingleton<ITimelineTypeRegistry>(registry);
+        services.AddSingleton<ISourceTypeRegistry>(registry);
+        services.AddSingleton<ITimelineEntityFactory>(registry);
+        services.AddSingleton<ITimelineFactory>(registry);
+        services.AddSingleton<ITranslator, Translator>();
+        services.AddSingleton<TimelinesMessageClient>();
 
         foreach (var type in types.Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t) && !t.IsAbstract))
         {
@@ -49,6 +69,55 @@ public sealed class PluginHost : IDisposable
         => Container.Resolve<IEnumerable<IDocumentRetreiver>>()
             .OrderBy(r => r.GetType().GetCustomAttribute<DocumentRetreiverAttribute>()?.CallOrder ?? 10)
             .Select(r => (r.GetType().Name, r.GetDocument(application)))
+            .ToArray();
+
+    public TimelineRegistry Registry => Container.Resolve<TimelineRegistry>();
+
+    /// <summary>Creates the part's timeline from the factory it registered, with the properties of a JSON file.</summary>
+    public Timeline CreateTimeline(string propertiesFile)
+    {
+        var timeline = Registry.TimelineFactories.Values.Single()();
+        using var properties = JsonDocument.Parse(File.ReadAllText(propertiesFile));
+        foreach (var property in properties.RootElement.EnumerateObject())
+        {
+            timeline.Properties[property.Name] = property.Value.ValueKind switch
+            {
+                JsonValueKind.String => property.Value.GetString(),
+                JsonValueKind.True or JsonValueKind.False => property.Value.GetBoolean(),
+                JsonValueKind.Number => property.Value.TryGetInt32(out var number) ? number : property.Value.GetDouble(),
+                _ => property.Value.Clone()
+            };
+        }
+
+        return timeline;
+    }
+
+    /// <summary>The day view's activities from the registered loader, for the days from the first date to the last.</summary>
+    public Activity[] LoadDayView(Timeline timeline, DateTime fromDate, DateTime toDate)
+    {
+        var loaded = new TaskCompletionSource<Activity[]>();
+        Registry.DayViewLoaders[timeline.TimelineType.TypeName].BeginLoad(
+            new Dictionary<Timeline, object> { [timeline] = null },
+            fromDate.Date,
+            toDate.Date.AddDays(1),
+            (results, error) =>
+            {
+                if (error != null)
+                {
+                    loaded.TrySetException(error);
+                }
+                else
+                {
+                    loaded.TrySetResult(results[timeline].Activities);
+                }
+            });
+        return loaded.Task.GetAwaiter().GetResult();
+    }
+
+    /// <summary>The activities from the registered fetcher, for the days from the first date to the last.</summary>
+    public Activity[] FetchActivities(Timeline timeline, DateTime fromDate, DateTime toDate)
+        => Registry.ActivityFetchers[timeline.TimelineType.TypeName]
+            .Enumerate(timeline, (int)new Date(fromDate), (int)new Date(toDate), null, DefaultNodeBehavior.Include)
             .ToArray();
 
     public void Dispose()

@@ -11,6 +11,9 @@ public static class Program
 {
     private static readonly Dictionary<string, Type> Parts = new(StringComparer.OrdinalIgnoreCase)
     {
+        ["exchange"] = typeof(ClientPlugins.Timelines.ExchangeCalendar.ExchangeCalendarPlugin),
+        ["google"] = typeof(ClientPlugins.Timelines.GoogleCalendar.GoogleCalendarPlugin),
+        ["outlook"] = typeof(ClientPlugins.Timelines.OutlookCalendar.OutlookCalendarPlugin),
         ["autocad"] = typeof(Plugins.AutoCAD.AutoCADRetriever),
         ["bluebeam"] = typeof(Plugins.BluebeamRevu.BluebeamRevuRetriever),
         ["customtitle"] = typeof(Plugins.CustomTitle.CustomTitleRetreiver),
@@ -47,6 +50,16 @@ public static class Program
         var contentDir = Environment.GetEnvironmentVariable("PLUGIN_CONTENT_DIR")
                          ?? Path.Combine(app.AppSettings.SettingsDirectory, "Plugins", args[0]);
         using var host = new PluginHost(partType.Assembly, app.AppSettings, contentDir);
+        if (args[1] == "calendar")
+        {
+            var timeline = host.CreateTimeline(args[2]);
+            var from = DateTime.Parse(args[3], CultureInfo.InvariantCulture);
+            var to = DateTime.Parse(args[4], CultureInfo.InvariantCulture);
+            Console.WriteLine($"timeline: {timeline.GetType().Name} ({timeline.TimelineType.TypeName})");
+            Print("day view", host.LoadDayView(timeline, from, to));
+            Print("activity fetch", host.FetchActivities(timeline, from, to));
+            return 0;
+        }
 
         var application = new ApplicationInfo
         {
@@ -66,6 +79,15 @@ public static class Program
         return 0;
     }
 
+    private static void Print(string title, Finkit.ManicTime.Plugins.Activities.Activity[] activities)
+    {
+        Console.WriteLine(title + ":");
+        foreach (var activity in activities.OrderBy(a => a.StartTime))
+        {
+            Console.WriteLine($"  [{activity.Group?.DisplayName} #{activity.Group?.Color:X6}] {activity.StartTime:yyyy-MM-dd HH:mm} - {activity.EndTime:yyyy-MM-dd HH:mm} {activity.DisplayName}{(activity.IsActive ? "" : " (inactive)")}");
+        }
+    }
+
     /// <summary>The stand-ins of the programs that the retrievers read, from the run's environment.</summary>
     private static void RegisterRunningPrograms()
     {
@@ -73,6 +95,10 @@ public static class Program
         {
             RunningObjects.Register("AutoCAD.Application", new StandIns.AutoCAD.AcadApplication { ActiveDrawing = drawing });
         }
+
+        // Outlook is not rebuilt: it runs, with no object to call, as the importer stops at the hidden strings
+        // before it asks for anything (and a .NET object could not be released as a COM object here)
+        RunningObjects.Register("Outlook.Application", null);
 
         if (Environment.GetEnvironmentVariable("UIA_WINDOWS_FILE") is { } windows)
         {

@@ -77,7 +77,7 @@ public static class ExchangeCalendarImporter
                 activity.SourceId = item.Id;
                 activity.DisplayName = item.Subject + (string.IsNullOrEmpty(item.Location?.DisplayName)
                     ? ""
-                    : Finkit.ManicTime.Common.Strings.ExchangeTimelineLocation + item.Location.DisplayName + "'") + (item.Categories != null &&
+                    : Finkit.ManicTime.Common.Strings.ExchangeTimelineLocation + item.Location.DisplayName + "')") + (item.Categories != null &&
                     item.Categories.Count > 0
                     ? Finkit.ManicTime.Common.Strings.ExchangeTimelineCategory + string.Join(",", item.Categories) + ")"
                     : "");

@@ -101,7 +101,7 @@ public class Office365CalendarService
       }
       else
       {
-        await _authentication.RefreshTokenSilentlyAsync(forceRefresh: true, cancellationToken).ConfigureAwait(true);
+        await _authentication.RefreshTokenSilentlyAsync(shouldAuthenticate: false, cancellationToken).ConfigureAwait(true);
       }
 
       if (timeline is not null)

@@ -30,11 +30,11 @@ public class GoogleCalendarActivityFetcher(Finkit.ManicTime.Plugins.ITimelineEnt
         for (var datestampLocal = endDate; datestampLocal >= startDate; datestampLocal -= 1)
         {
             var activities = _googleCalendarImporter.GetEvents(googleCalendarTimeline.TimelineKey,
-                getGroup: () => _timelineEntityFactory.Create<Group>(timeline),
-                getActivity: () => _timelineEntityFactory.Create<Activity>(timeline),
+                createGroup: () => _timelineEntityFactory.Create<Group>(timeline),
+                createActivity: () => _timelineEntityFactory.Create<Activity>(timeline),
                 googleCalendarTimeline.CalendarsToShow,
-                startDateTime: datestampLocal.AsStartDateTime((TimeSpan)dayStartShift),
-                endDateTime: datestampLocal.AsEndDateTime((TimeSpan)dayStartShift));
+                from: datestampLocal.AsStartDateTime((TimeSpan)dayStartShift),
+                to: datestampLocal.AsEndDateTime((TimeSpan)dayStartShift));
             foreach (var activity in activities.OrderByDescending(a => a.EndTime))
             {
                 yield return activity;

@@ -1,3 +1,4 @@
+using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.Plugins;
 
@@ -9,6 +10,19 @@ public class GoogleCalendarPlugin
     public const string SourceTypeName = "ManicTime/GoogleCalendar";
     public const string TimelineTypeName = "ManicTime/GoogleCalendar";
     private const string DisplayNameKey = "ManicTime.Plugin.GoogleCalendar.Name";
+
+    public GoogleCalendarPlugin(
+        ITimelineTypeRegistry timelineTypeRegistry,
+        ISourceTypeRegistry sourceTypeRegistry,
+        GoogleCalendarDayViewLoader loader,
+        GoogleCalendarActivityFetcher googleCalendarActivityFetcher,
+        Func<Wizard.AddGoogleCalendarTimelineViewModel> createAddGoogleCalendarTimelineViewModel)
+    {
+        timelineTypeRegistry.RegisterTimeline(GetTimelineType());
+        sourceTypeRegistry.RegisterAddTimelineViewModelFactory(TimelineTypeName, createAddGoogleCalendarTimelineViewModel);
+        sourceTypeRegistry.RegisterDayViewLoader(TimelineTypeName, loader);
+        sourceTypeRegistry.RegisterActivityFetcher(TimelineTypeName, googleCalendarActivityFetcher);
+    }
 
     public TimelineType GetTimelineType()
     {

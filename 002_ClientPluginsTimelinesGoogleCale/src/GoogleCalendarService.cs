@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using ClientPlugins.Timelines.GoogleCalendar.Wizard;
 using Finkit.ManicTime.Common;
-using Finkit.ManicTime.Common.Logging;
 using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.Helpers;
 using Google.Apis.Auth.OAuth2;

@@ -49,7 +49,7 @@ public static class OutlookCalendarImporter
                 outlookApp = Activator.CreateInstance(Type.GetTypeFromProgID("Outlook.Application"));
             }
 
-            var session = outlookApp.InvokeMemberOn(StringTable.Lookup(29422), BindingFlags.GetProperty);
+            var session = outlookApp.InvokeMemberOn(StringTable.GetString(29422), BindingFlags.GetProperty);
 
             var outlookActivities = new List<Activity>();
             var outlookGroups = new OutlookGroups();
@@ -79,8 +79,8 @@ public static class OutlookCalendarImporter
             }
 
             // Get activities
-            var filter = StringTable.Lookup(29056) + to.ToString(StringTable.Lookup(29068)) + StringTable.Lookup(29070) +
-                         from.ToString(StringTable.Lookup(29068)) + StringTable.Lookup(29087);
+            var filter = StringTable.GetString(29056) + to.ToString(StringTable.GetString(29068)) + StringTable.GetString(29070) +
+                         from.ToString(StringTable.GetString(29068)) + StringTable.GetString(29087);
 
             foreach (var outlookCalendar in outlookCalendars)
             {
@@ -97,10 +97,10 @@ public static class OutlookCalendarImporter
                 group.SourceId = outlookCalendar.OutlookCalendarId;
                 outlookGroups.SetDefaultGroup(group);
 
-                items.InvokeMemberOn(StringTable.Lookup(29164), BindingFlags.InvokeMethod | BindingFlags.GetProperty, StringTable.Lookup(29171), false);
+                items.InvokeMemberOn(StringTable.GetString(29164), BindingFlags.InvokeMethod | BindingFlags.GetProperty, StringTable.GetString(29171), false);
                 items.InvokeMemberOn("IncludeRecurrences", BindingFlags.SetProperty, true);
-                var filteredItems = items.InvokeMemberOn(StringTable.Lookup(29157), BindingFlags.InvokeMethod | BindingFlags.GetProperty, filter);
-                var appointmentItem = filteredItems.InvokeMemberOn(StringTable.Lookup(29129), BindingFlags.InvokeMethod | BindingFlags.GetProperty);
+                var filteredItems = items.InvokeMemberOn(StringTable.GetString(29157), BindingFlags.InvokeMethod | BindingFlags.GetProperty, filter);
+                var appointmentItem = filteredItems.InvokeMemberOn(StringTable.GetString(29129), BindingFlags.InvokeMethod | BindingFlags.GetProperty);
 
                 var outlookCalendarGroups = new Dictionary<string, Group>();
                 while (appointmentItem != null)
@@ -117,7 +117,7 @@ public static class OutlookCalendarImporter
                         var subject = appointmentItem.InvokeMemberOn("Subject", BindingFlags.GetProperty).ToString();
                         var location = appointmentItem.InvokeMemberOn("Location", BindingFlags.GetProperty).ToString();
 
-                        var detail = appointmentItem.InvokeMemberOn(StringTable.Lookup(28956), BindingFlags.GetProperty).ToString();
+                        var detail = appointmentItem.InvokeMemberOn(StringTable.GetString(28956), BindingFlags.GetProperty).ToString();
 
                         var sourceId = appointmentItem.InvokeMemberOn("EntryID", BindingFlags.GetProperty).ToString();
 
@@ -126,7 +126,7 @@ public static class OutlookCalendarImporter
                         var activity = getNewActivity();
                         activity.SourceId = sourceId;
                         activity.DisplayName = subject +
-                                               (string.IsNullOrEmpty(detail) ? "" : StringTable.Lookup(28985) + detail + StringTable.Lookup(28986));
+                                               (string.IsNullOrEmpty(detail) ? "" : StringTable.GetString(28985) + detail + StringTable.GetString(28986));
 
                         var categories = appointmentItem.InvokeMemberOn("Categories", BindingFlags.GetProperty).ToString();
 
@@ -178,7 +178,7 @@ public static class OutlookCalendarImporter
                     }
 
                     Marshal.ReleaseComObject(appointmentItem);
-                    appointmentItem = filteredItems.InvokeMemberOn(StringTable.Lookup(29000), BindingFlags.InvokeMethod | BindingFlags.GetProperty);
+                    appointmentItem = filteredItems.InvokeMemberOn(StringTable.GetString(29000), BindingFlags.InvokeMethod | BindingFlags.GetProperty);
                 }
 
                 Marshal.ReleaseComObject(items);
@@ -207,7 +207,7 @@ public static class OutlookCalendarImporter
                 throw new InvalidOperationException("Outlook program id was not found");
 
             outlookApp = Activator.CreateInstance(outlookProgIdType);
-            var session = outlookApp.InvokeMemberOn(StringTable.Lookup(30515), BindingFlags.GetProperty);
+            var session = outlookApp.InvokeMemberOn(StringTable.GetString(30515), BindingFlags.GetProperty);
             var folders = session.InvokeMemberOn("Folders", BindingFlags.GetProperty);
 
             List<OutlookCalendarFolder> calendarFolders = new List<OutlookCalendarFolder>();

@@ -1,3 +1,4 @@
+using ClientPlugins.Timelines.OutlookCalendar.Wizard;
 using Finkit.ManicTime.Plugins;
 using ManicTime;
 using Microsoft.Extensions.DependencyInjection;
@@ -10,5 +11,6 @@ public class OutlookCalendarPluginServiceConfigurator : IServiceConfigurator
   {
     services.AddSingleton<OutlookCalendarDayViewLoader>();
     services.AddSingleton<OutlookCalendarActivityFetcher>();
+    services.AddTransient<AddOutlookCalendarSourceTimelineViewModel>();
   }
 }

@@ -1,5 +1,6 @@
 // Stand-in for Windows' running object table (there is no COM here): a program's automation object is the
-// stand-in object registered for its program id; with none registered, the call fails as COM does.
+// stand-in object registered for its program id; with none registered, the call fails as COM does. A program
+// registered with no object runs, but offers no object that this machine could call or release.
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 
@@ -13,7 +14,7 @@ namespace ManicTime.Client.Tracker.Win
 
         public static void Unregister(string progId) => Objects.TryRemove(progId, out _);
 
-        public static object Get(string progId) => Objects.TryGetValue(progId, out var instance) ? instance : null;
+        public static bool TryGet(string progId, out object instance) => Objects.TryGetValue(progId, out instance);
     }
 }
 
@@ -24,8 +25,9 @@ namespace Finkit.ManicTime.Common.Win32.COM
         private const int MK_E_UNAVAILABLE = unchecked((int)0x800401E3);
 
         public static object GetActiveObject(string progId)
-            => global::ManicTime.Client.Tracker.Win.RunningObjects.Get(progId)
-               ?? throw new COMException($"Operation unavailable ({progId} is not running).", MK_E_UNAVAILABLE);
+            => global::ManicTime.Client.Tracker.Win.RunningObjects.TryGet(progId, out var instance)
+                ? instance
+                : throw new COMException($"Operation unavailable ({progId} is not running).", MK_E_UNAVAILABLE);
     }
 }
 

@@ -64,7 +64,7 @@ namespace Finkit.ManicTime.Common.SystemInformation
 
 namespace Finkit.ManicTime.Shared.Helpers
 {
-    public static class EnumerableExtensions
+    public static class EnumerableHelper
     {
         public static void Each<T>(this IEnumerable<T> source, Action<T> action)
         {

@@ -233,8 +233,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 				{
 					return false;
 				}
-				googleCalendarTimeline = (GoogleCalendarTimeline)timelineFactory.Create(StringTable.Lookup(7211), StringTable.Lookup(7104));
-				googleCalendarTimeline.SourceTypeName = StringTable.Lookup(7211);
+				googleCalendarTimeline = (GoogleCalendarTimeline)timelineFactory.Create(StringTable.GetString(7211), StringTable.GetString(7104));
+				googleCalendarTimeline.SourceTypeName = StringTable.GetString(7211);
 				googleCalendarTimeline.TimelineKey = tempTimelineKey;
 				googleCalendarTimeline.SourceAddress = "";
 			}
