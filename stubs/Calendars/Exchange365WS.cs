@@ -4,7 +4,7 @@
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
-using System.Text.Json;
+using StandIns;
 
 namespace Exchange365WS
 {
@@ -138,8 +138,6 @@ namespace Exchange365WS
     {
         public const string FileVariable = "EWS_CALENDAR_FILE";
 
-        private static readonly JsonSerializerOptions Options = new() { PropertyNameCaseInsensitive = true };
-
         public ExchangeServicePortTypeClient(Binding binding, EndpointAddress remoteAddress)
         {
             Binding = binding;
@@ -154,8 +152,7 @@ namespace Exchange365WS
 
         public FindItemResponse FindItem(FindItemRequest request)
         {
-            var file = Environment.GetEnvironmentVariable(FileVariable) ?? throw new InvalidOperationException(FileVariable + " names no calendar file.");
-            var mailbox = JsonSerializer.Deserialize<Mailbox>(File.ReadAllText(file), Options)!;
+            var mailbox = StandInFile.Read<Mailbox>(FileVariable);
             ResponseMessageType message;
             if (mailbox.User != ClientCredentials.UserName.UserName || mailbox.Password != ClientCredentials.UserName.Password)
             {

@@ -2,11 +2,12 @@
 // (ManicTime.GoogleCalendar); Google's server can't be had: GoogleApiService answers the calendar list, the colours
 // and the events from the JSON file that GOOGLE_CALENDAR_FILE names, for a service holding the user's credential.
 using System.Globalization;
-using System.Text.Json;
+using Finkit.ManicTime.Shared.Helpers;
 using Google.Apis.Auth.OAuth2;
 using Google.Apis.Calendar.v3;
 using Google.Apis.Calendar.v3.Data;
 using Google.Apis.Services;
+using StandIns;
 
 namespace Google.Apis.Calendar.v3
 {
@@ -95,8 +96,6 @@ namespace ManicTime.GoogleCalendar
     {
         public const string FileVariable = "GOOGLE_CALENDAR_FILE";
 
-        private static readonly JsonSerializerOptions Options = new() { PropertyNameCaseInsensitive = true };
-
         public static Task<CalendarList> GetCalendarListAsync(CalendarService service)
             => Task.FromResult(new CalendarList { Items = Read(service).Calendars.Select(c => c.Entry).ToList() });
 
@@ -113,13 +112,11 @@ namespace ManicTime.GoogleCalendar
                 {
                     Id = calendar.Id,
                     Title = calendar.Summary,
-                    Color = ToRgb(calendar.BackgroundColor ?? (calendar.ColorId != null && colors.TryGetValue(calendar.ColorId, out var color) ? color.Background : "#A4BDFC")),
+                    Color = ColorHelper.ToRgb(calendar.BackgroundColor ?? (calendar.ColorId != null && colors.TryGetValue(calendar.ColorId, out var color) ? color.Background : "#A4BDFC")),
                     CalendarEvents = calendar.Events.Select(e => e.ToEvent()).Where(e => e.StartTime < to && e.EndTime > from).ToArray()
                 })
                 .ToArray());
         }
-
-        private static int ToRgb(string color) => int.Parse(color.TrimStart('#'), NumberStyles.HexNumber, CultureInfo.InvariantCulture) & 0xFFFFFF;
 
         private static Account Read(CalendarService service)
         {
@@ -128,8 +125,7 @@ namespace ManicTime.GoogleCalendar
                 throw new UnauthorizedAccessException("The calendar service holds no signed-in user.");
             }
 
-            var file = Environment.GetEnvironmentVariable(FileVariable) ?? throw new InvalidOperationException(FileVariable + " names no calendar file.");
-            return JsonSerializer.Deserialize<Account>(File.ReadAllText(file), Options)!;
+            return StandInFile.Read<Account>(FileVariable);
         }
 
         private class Account

@@ -3,7 +3,7 @@
 // CalendarItemService.GetTimes does its real work.
 using System.Net;
 using System.Net.Http;
-using System.Text.Json;
+using StandIns;
 using System.Windows.Media;
 using ManicTime.Office365Calendar.Models;
 
@@ -114,8 +114,6 @@ namespace ManicTime.Office365Calendar
     {
         public const string FileVariable = "GRAPH_CALENDAR_FILE";
 
-        private static readonly JsonSerializerOptions Options = new() { PropertyNameCaseInsensitive = true };
-
         public Task<Models.Office365Calendar[]> GetCalendars(string accessToken)
             => Task.FromResult(Read(accessToken).Calendars.Select(c => c.Calendar).ToArray());
 
@@ -135,8 +133,7 @@ namespace ManicTime.Office365Calendar
 
         private static Mailbox Read(string accessToken)
         {
-            var file = Environment.GetEnvironmentVariable(FileVariable) ?? throw new InvalidOperationException(FileVariable + " names no calendar file.");
-            var mailbox = JsonSerializer.Deserialize<Mailbox>(File.ReadAllText(file), Options)!;
+            var mailbox = StandInFile.Read<Mailbox>(FileVariable);
             if (string.IsNullOrEmpty(accessToken) || accessToken != mailbox.AccessToken)
             {
                 throw new HttpRequestException("Unauthorized: the access token is not valid.", null, HttpStatusCode.Unauthorized);
