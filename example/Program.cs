@@ -47,8 +47,9 @@ public static class Program
     {
         var app = AppInitializer.Initialize(args, "Example", new DynamicSettings(), () => new Rd().G());
         RegisterRunningPrograms();
-        var contentDir = Environment.GetEnvironmentVariable("PLUGIN_CONTENT_DIR")
-                         ?? Path.Combine(app.AppSettings.SettingsDirectory, "Plugins", args[0]);
+        var contentDir = Environment.GetEnvironmentVariable("PLUGIN_CONTENT_DIR") is { } dir
+                         ? Path.GetFullPath(dir)
+                         : Path.Combine(app.AppSettings.SettingsDirectory, "Plugins", args[0]);
         using var host = new PluginHost(partType.Assembly, app.AppSettings, contentDir);
         if (args[1] == "calendar")
         {

@@ -151,6 +151,11 @@ public static class ExchangeCalendarImporter
                 continue;
             }
 
+            if(!item.IsAllDayEvent && (item.End.ToLocalTime() <= from || item.Start.ToLocalTime() >= to))
+            {
+                continue;
+            }
+
             Activity activity = getNewActivity();
             activity.SourceId = item.ItemId.Id;
             activity.DisplayName = item.Subject +

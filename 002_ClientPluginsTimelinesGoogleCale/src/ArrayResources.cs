@@ -2,7 +2,7 @@ using System;
 
 /// <summary>
 /// Reads the values that the plug-in hides from a reader. The hidden resource does not ship and no decoder is
-/// written (GUIDE: "Hidden strings"), so a read fails here with a clear exception.
+/// written (README: "Hidden strings"), so a read fails here with a clear exception.
 /// </summary>
 internal static class ArrayResources
 {

@@ -3,7 +3,7 @@ using System.IO;
 
 /// <summary>
 /// The stream helper that StringTable reads its hidden strings through. The hidden resource does not ship and
-/// no decoder is written (GUIDE: "Hidden strings"), so the read fails here with a clear exception.
+/// no decoder is written (README: "Hidden strings"), so the read fails here with a clear exception.
 /// </summary>
 internal static class v
 {

@@ -35,7 +35,7 @@ namespace Finkit.ManicTime.Common.Win32.COM
 {
     /// <summary>
     /// Stand-in for the host's dynamic COM wrapper helper. The Inventor retriever binds its member by a hidden
-    /// name (GUIDE: "Hidden strings"), so this stand-in holds no member.
+    /// name (README: "Hidden strings"), so this stand-in holds no member.
     /// </summary>
     public static class ReflectionDynamicWrapperExtension
     {

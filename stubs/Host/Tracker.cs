@@ -132,7 +132,7 @@ namespace Finkit.ManicTime.Tracker.Main
             {
                 var t = ordered[i];
                 writer.WriteLine(string.Join(",", Csv(t.TagCombination), t.StartTime.ToString("yyyy-MM-dd HH:mm:ss"),
-                    t.EndTime.ToString("yyyy-MM-dd HH:mm:ss"), (t.EndTime - t.StartTime).ToString(@"hh\:mm\:ss"), Csv(t.Notes)));
+                    t.EndTime.ToString("yyyy-MM-dd HH:mm:ss"), $"{(int)(t.EndTime - t.StartTime).TotalHours:00}:{t.EndTime - t.StartTime:mm\\:ss}", Csv(t.Notes)));
                 yield return new ExportActivityProgressResponse(i + 1, ordered.Length);
             }
         }

@@ -112,7 +112,8 @@ public class ExchangeCalendarTests : IDisposable
             user = "me@example.com", password = "secret", items = new object[]
             {
                 new { id = "a", subject = "Review", location = "Room 2", categories = new[] { "Blue", "Red" }, start = Day.AddHours(13).ToUniversalTime(), end = Day.AddHours(14).ToUniversalTime(), isAllDayEvent = false },
-                new { id = "b", subject = "Next week", start = Day.AddDays(7).ToUniversalTime(), end = Day.AddDays(7).AddHours(1).ToUniversalTime(), isAllDayEvent = false }
+                new { id = "b", subject = "Yesterday", start = Day.AddHours(-14).ToUniversalTime(), end = Day.AddHours(-12).ToUniversalTime(), isAllDayEvent = false },
+                new { id = "c", subject = "Tomorrow", start = Day.AddDays(1).AddHours(10).ToUniversalTime(), end = Day.AddDays(1).AddHours(11).ToUniversalTime(), isAllDayEvent = false }
             }
         }));
 

@@ -130,6 +130,10 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 			}
 		}
 
+		public string ConnectionStatus => !ConnectionStatusVisible ? null : ConnectionSuccessful ? "Connected" : Error?.Message;
+
+		public string ConnectionStatusIcon => !ConnectionStatusVisible ? null : ConnectionSuccessful ? "\u2714" : "\u2716";
+
 		public AddGoogleCalendarTimelineViewModel(ITimelineFactory timelineFactory, GoogleCalendarService googleCalendarService)
 		{
 			this.timelineFactory = timelineFactory;

@@ -27,7 +27,7 @@ namespace Mtc.Commands
 
         public string Name { get; }
 
-        public string DisplayText { get; }
+        public string DisplayText { get; private set; }
 
         public bool StartMessageBus { get; }
 
@@ -37,7 +37,7 @@ namespace Mtc.Commands
 
         public bool ShowInMenu { get; set; }
 
-        public string OutputIfStarted { get; set; }
+        public string OutputIfStarted { get => DisplayText; set => DisplayText = value; }
 
         public bool CanCancel { get; set; }
 

@@ -110,6 +110,11 @@ namespace Mtc.Outputs
                 e.Cancel = true;
                 _cancellationAction?.Invoke();
             }
+            else
+            {
+                _closeAction?.Invoke();
+                _closeAction = null;
+            }
 
             base.OnClosing(e);
         }
@@ -118,8 +123,6 @@ namespace Mtc.Outputs
         {
             if (_canClose)
             {
-                _closeAction?.Invoke();
-                _closeAction = null;
                 Close();
             }
             else

@@ -5,10 +5,10 @@ namespace Plugins.BluebeamRevu
     public partial class BluebeamRevuRetriever
     {
         // "Bluebeam Revu x64 - [Plan_A.pdf] *": the document's name without its extension
-        private const string DocumentNameRegexPattern = @"^Bluebeam Revu[^-\[]*-\s*\[?(.+?)(?:\.pdf)?\]?\s*\*?\s*$";
+        private const string DocumentNameRegexPattern = @"^Bluebeam Revu[^-\[]*-\s*\[?(.+?)(?i:\.pdf)?\]?\s*\*?\s*$";
 
         // "Plan_A.pdf * - Bluebeam Revu x64"
-        private const string DocumentNameRegexPatternAlt = @"^(.+?)(?:\.pdf)?\s*\*?\s+-\s+Bluebeam Revu";
+        private const string DocumentNameRegexPatternAlt = @"^(.+?)(?i:\.pdf)?\s*\*?\s+-\s+Bluebeam Revu";
 
         private const string RevuDocumentType = "Document";
 
