@@ -131,8 +131,9 @@ namespace Finkit.ManicTime.Tracker.Main
             for (var i = 0; i < ordered.Length; i++)
             {
                 var t = ordered[i];
+                var duration = t.EndTime - t.StartTime;
                 writer.WriteLine(string.Join(",", Csv(t.TagCombination), t.StartTime.ToString("yyyy-MM-dd HH:mm:ss"),
-                    t.EndTime.ToString("yyyy-MM-dd HH:mm:ss"), $"{(int)(t.EndTime - t.StartTime).TotalHours:00}:{t.EndTime - t.StartTime:mm\\:ss}", Csv(t.Notes)));
+                    t.EndTime.ToString("yyyy-MM-dd HH:mm:ss"), $"{(int)duration.TotalHours:00}:{duration:mm\\:ss}", Csv(t.Notes)));
                 yield return new ExportActivityProgressResponse(i + 1, ordered.Length);
             }
         }

@@ -54,8 +54,8 @@ namespace Mtc.Outputs
         {
             Dispatcher.Invoke(() =>
             {
+                _closeAction = closeAction;
                 _canClose = true;
-                closeAction?.Invoke();
                 Close();
             });
         }
