@@ -53,13 +53,13 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     .Build();
 
                 applicationMsal.UserTokenCache.SetBeforeAccess(BeforeAccessNotification);
+                applicationMsal.UserTokenCache.SetAfterAccess(AfterAccessNotification);
                 var accounts = await applicationMsal.GetAccountsAsync()
                     .ConfigureAwait(false);
 
                 var authenticationResult = await applicationMsal.AcquireTokenSilent(AuthenticationConstants.GraphScopes, accounts.FirstOrDefault())
                     .ExecuteAsync();
 
-                applicationMsal.UserTokenCache.SetAfterAccess(AfterAccessNotification);
                 _globalCredentials.SetGlobalCredentials(authenticationResult, _serializedMsalV2TokenCache, ClientIdAuthority);
                 applicationMsal = null;
             }

@@ -181,6 +181,7 @@ public static class OutlookCalendarImporter
                     appointmentItem = filteredItems.InvokeMemberOn(StringTable.GetString(29000), BindingFlags.InvokeMethod | BindingFlags.GetProperty);
                 }
 
+                Marshal.ReleaseComObject(filteredItems);
                 Marshal.ReleaseComObject(items);
                 Marshal.ReleaseComObject(calendar);
             }

@@ -113,6 +113,7 @@ internal class Program
                 _globalAppSettings.InitializeP(container.Resolve<SettingsFileUpdater>());
 
                 var startupServiceList = new List<IStartupService>();
+                var cleanedUp = false;
 
                 if (_outputWindow != null)
                 {
@@ -129,7 +130,7 @@ internal class Program
                                 _outputWindow.SetCancellationAction(() => cancellationTokenSource.Cancel());
 
                                 ProcessHelper.WaitForProcessShutdownAsync(waitProcessIds, cancellationTokenSource.Token)
-                                    .Wait();
+                                    .GetAwaiter().GetResult();
 
                                 if (!string.IsNullOrEmpty(commandAttributes.DisplayText))
                                 {
@@ -138,9 +139,9 @@ internal class Program
 
                                 try
                                 {
-                                    StartUpServices(cancellationTokenSource.Token).Wait();
+                                    StartUpServices(cancellationTokenSource.Token).GetAwaiter().GetResult();
                                 }
-                                catch (Exception e)
+                                catch (Exception e) when (e is not OperationCanceledException)
                                 {
                                     Output.WriteLine($"Error starting services\n{e}");
                                     StartCleanUp(CommandResult.WaitForButtonThenClose(CommandResultStatusCodes.Error), CancellationToken.None)
@@ -169,6 +170,15 @@ internal class Program
                                 Output.WriteLine($"Error executing command: {t.Exception}");
                                 Output.WriteLine("See log for more details: " + _globalAppSettings.GetSnapshot().LogsDir());
                                 Output.FlushBuffer();
+                                try
+                                {
+                                    StartCleanUp(CommandResult.WaitForButtonThenClose(CommandResultStatusCodes.Error), CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(10)).Wait();
+                                }
+                                catch (Exception e)
+                                {
+                                    ApplicationLog.WriteError(e);
+                                }
+
                                 _outputWindow.AllowClose();
                                 return;
                             }
@@ -210,7 +220,7 @@ internal class Program
                         Console.CancelKeyPress += HandleCancelKeyPress;
 
                         ProcessHelper.WaitForProcessShutdownAsync(waitProcessIds, cancellationTokenSource.Token)
-                            .Wait();
+                            .GetAwaiter().GetResult();
 
                         if (!string.IsNullOrEmpty(commandAttributes.DisplayText))
                         {
@@ -219,9 +229,9 @@ internal class Program
 
                         try
                         {
-                            StartUpServices(cancellationTokenSource.Token).Wait();
+                            StartUpServices(cancellationTokenSource.Token).GetAwaiter().GetResult();
                         }
-                        catch (Exception e)
+                        catch (Exception e) when (e is not OperationCanceledException)
                         {
                             Output.WriteLine($"Error starting services\n{e}");
                             StartCleanUp(CommandResult.WaitForButtonThenClose(CommandResultStatusCodes.Error), CancellationToken.None)
@@ -299,6 +309,13 @@ internal class Program
 
                 async Task StartCleanUp(CommandResult result, CancellationToken cancellationToken)
                 {
+                    if (cleanedUp)
+                    {
+                        return;
+                    }
+
+                    cleanedUp = true;
+
                     if (isUnknownCommand == false)
                     {
                         commandResultStatusCode = result.StatusCode;
@@ -578,6 +595,10 @@ internal class Program
             {
                 var filePath = Path.GetFileName(sourcePath);
                 var sourceBackupFilePath = PathGenerator.GetNextFreeFilePath(Path.Combine(temporaryDirectory, filePath), ".Backup");
+                if (!(System.IO.File.Exists(tempPath) & restoreFromTemp))
+                {
+                    return;
+                }
 
                 // backup current database
                 System.IO.File.Move(sourcePath, sourceBackupFilePath);
@@ -620,6 +641,7 @@ internal class Program
 
             Output.WriteLine($"Error occurred: {e.Message}\nSee log for more details:\n{logs}");
             disposeContext.Dispose();
+            throw;
         }
 
         return (context, disposeContext);

@@ -71,6 +71,7 @@ public class DatabaseCommandTests
     [InlineData("missing.zip", "Backup file does not exist")]
     [InlineData("empty.zip", "core database not found")]
     [InlineData("old.sdf", "(.sdf) is not supported")]
+    [InlineData("damaged.zip", "Error restoring data")]
     public void Restore_refuses_a_bad_backup_and_keeps_the_current_database(string backupName, string error)
     {
         using var host = new MtcHost();
@@ -84,12 +85,39 @@ public class DatabaseCommandTests
         {
             File.WriteAllText(backup, "sdf");
         }
+        else if (backupName == "damaged.zip")
+        {
+            using (var archive = ZipFile.Open(backup, ZipArchiveMode.Create))
+            {
+                archive.CreateEntryFromFile(host.DatabasePath, "ManicTimeCore.db");
+            }
+
+            // the entry's compressed data, after its local header, no longer inflates
+            var bytes = File.ReadAllBytes(backup);
+            bytes.AsSpan(30 + BitConverter.ToUInt16(bytes, 26) + BitConverter.ToUInt16(bytes, 28), 4).Fill(0xFF);
+            File.WriteAllBytes(backup, bytes);
+        }
 
         var result = host.Run("restore", backup);
 
         Assert.Equal(CommandResultStatusCodes.Error, result.StatusCode);
         Assert.Contains(error, host.Text);
         Assert.Equal("current", MtcHost.ReadDatabase(host.DatabasePath));
+    }
+
+    [Fact]
+    public void Restore_into_a_data_folder_with_no_database()
+    {
+        using var host = new MtcHost();
+        var zip = Path.Combine(host.Root, "backup.zip");
+        MtcHost.CreateDatabase(Path.Combine(host.Root, "ManicTimeCore.db"), "from backup");
+        using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
+        {
+            archive.CreateEntryFromFile(Path.Combine(host.Root, "ManicTimeCore.db"), "ManicTimeCore.db");
+        }
+
+        Assert.Equal(CommandResultStatusCodes.Success, host.Run("restore", zip).StatusCode);
+        Assert.Equal("from backup", MtcHost.ReadDatabase(host.DatabasePath));
     }
 
     [Fact]

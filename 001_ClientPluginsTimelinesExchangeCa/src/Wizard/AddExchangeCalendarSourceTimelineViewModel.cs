@@ -222,7 +222,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
             {
                 ShowCancelButton = false;
                 IsRefreshing = false;
-                cancellationTokenSource = null;
+                Interlocked.Exchange(ref cancellationTokenSource, null)?.Dispose();
             }
         }
 
@@ -337,13 +337,14 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
         protected override void OnCancel()
         {
-            if (cancellationTokenSource == null)
+            var source = Interlocked.Exchange(ref cancellationTokenSource, null);
+            if (source == null)
             {
                 return;
             }
 
-            cancellationTokenSource.Cancel();
-            cancellationTokenSource.Dispose();
+            source.Cancel();
+            source.Dispose();
 
             OnCloseRequested(MessageButtons.Cancel);
         }

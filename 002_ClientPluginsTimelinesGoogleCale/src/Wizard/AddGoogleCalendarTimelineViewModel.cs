@@ -152,7 +152,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 			if (!isNewTimeline)
 			{
 				Title = ((!String.IsNullOrEmpty(State.EditedTimeline.DisplayName)) ? State.EditedTimeline.DisplayName : Translation.Current["App_AddCalendarGoogle", Array.Empty<object>()]);
-				await GetCalendarListAsync();
+				try
+				{
+					await GetCalendarListAsync();
+				}
+				catch (Exception ex)
+				{
+					Error = ex;
+				}
 			}
 			AuthorizeCommand.CanExecute = isNewTimeline;
 		}
@@ -162,6 +169,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 			try
 			{
 				IsRefreshing = true;
+				error = null;
+				ConnectionStatusVisible = false;
 				cancellationTokenSource = new CancellationTokenSource();
 				ShowCancelButton = true;
 				await RequestCredentialsAsync(cancellationTokenSource.Token);
@@ -182,7 +191,10 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 			}
 			try
 			{
-				await GetCalendarListAsync();
+				if (userCredential != null)
+				{
+					await GetCalendarListAsync();
+				}
 			}
 			catch (Exception ex)
 			{
@@ -248,7 +260,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 			}
 			googleCalendarTimeline.DisplayName = (string.IsNullOrEmpty(Title) ? Translation.Current["App_CalendarDefaultName", Array.Empty<object>()] : Title);
 			googleCalendarTimeline.UpdateInterval = TimeSpan.FromMinutes(ArrayResources.GetInt(6));
-			GoogleCalendarListItem[] array = CalendarList.Where(a => a.IsChecked).ToArray();
+			GoogleCalendarListItem[] array = (CalendarList ?? Array.Empty<GoogleCalendarListItem>()).Where(a => a.IsChecked).ToArray();
 			if (!array.Any())
 			{
 				Error = new ArgumentException("Select at least one calendar to show events from");

@@ -88,7 +88,7 @@ Example:  mtc resetdb";
                 await _resetDatabaseIdsService.ResetAsync(cancellationToken).ConfigureAwait(false);
                 return true;
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 Finkit.ManicTime.Shared.Logging.ApplicationLog.WriteError(ex);
                 return false;

@@ -114,10 +114,11 @@ namespace Mtc.Commands.Restore
 				}
 				catch (Exception)
 				{
-					File.Move(temporaryDatabasePath, databasePath);
+					if (File.Exists(temporaryDatabasePath))
+						File.Move(temporaryDatabasePath, databasePath, true);
 
 					if (File.Exists(temporaryReportsDatabasePath))
-						File.Move(temporaryReportsDatabasePath, reportsDatabasePath);
+						File.Move(temporaryReportsDatabasePath, reportsDatabasePath, true);
 
 					Output.WriteLine("Current databases moved back to original location.");
 
@@ -248,7 +249,11 @@ namespace Mtc.Commands.Restore
 					try
 					{
 						var fileRelativePath = GetRelativeFileFullName(ScreenshotRoot, screenshotEntry.FullName);
-						var newPath          = Path.Combine(device.Path, fileRelativePath);
+						var newPath          = Path.GetFullPath(Path.Combine(device.Path, fileRelativePath));
+						if (!newPath.StartsWith(Path.TrimEndingDirectorySeparator(Path.GetFullPath(device.Path)) + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+						{
+							throw new IOException("Screenshot entry is outside the screenshots directory: " + screenshotEntry.FullName);
+						}
 
 						IOHelper.PerformIOActionWithRetry(() =>
 						{
@@ -294,14 +299,17 @@ namespace Mtc.Commands.Restore
 
 			try
 			{
-				if (!MoveDatabaseFile(databasePath, temporaryDatabasePath, "core"))
+				if (File.Exists(databasePath))
 				{
-					Output.WriteLine("Error restoring core database.");
-					hasError = true;
-					return false;
-				}
+					if (!MoveDatabaseFile(databasePath, temporaryDatabasePath, "core"))
+					{
+						Output.WriteLine("Error restoring core database.");
+						hasError = true;
+						return false;
+					}
 
-				coreDatabaseBackupPath = temporaryDatabasePath;
+					coreDatabaseBackupPath = temporaryDatabasePath;
+				}
 
 				if (File.Exists(reportsDatabasePath))
 				{
@@ -314,6 +322,11 @@ namespace Mtc.Commands.Restore
 
 					reportDatabaseBackupPath = temporaryReportsDatabasePath;
 				}
+			}
+			catch
+			{
+				hasError = true;
+				throw;
 			}
 			finally
 			{
