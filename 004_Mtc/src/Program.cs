@@ -163,6 +163,16 @@ internal class Program
                             cancellationTokenSource.Token)
                         .ContinueWith(t =>
                         {
+                            try
+                            {
+                                StartCleanUp(t.Exception != null ? CommandResult.WaitForButtonThenClose(CommandResultStatusCodes.Error) : commandResult ?? CommandResult.Close(CommandResultStatusCodes.Cancelled), CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(10)).Wait();
+                            }
+                            catch (Exception e)
+                            {
+                                ApplicationLog.WriteError(e);
+                                Output.WriteLine(e.ToString());
+                            }
+
                             if (t.Exception != null)
                             {
                                 ApplicationLog.WriteError(t.Exception);
@@ -170,27 +180,8 @@ internal class Program
                                 Output.WriteLine($"Error executing command: {t.Exception}");
                                 Output.WriteLine("See log for more details: " + _globalAppSettings.GetSnapshot().LogsDir());
                                 Output.FlushBuffer();
-                                try
-                                {
-                                    StartCleanUp(CommandResult.WaitForButtonThenClose(CommandResultStatusCodes.Error), CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(10)).Wait();
-                                }
-                                catch (Exception e)
-                                {
-                                    ApplicationLog.WriteError(e);
-                                }
-
                                 _outputWindow.AllowClose();
                                 return;
-                            }
-
-                            try
-                            {
-                                StartCleanUp(commandResult ?? CommandResult.Close(CommandResultStatusCodes.Cancelled), CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(10)).Wait();
-                            }
-                            catch (Exception e)
-                            {
-                                ApplicationLog.WriteError(e);
-                                Output.WriteLine(e.ToString());
                             }
 
                             if (t.IsCanceled)
@@ -593,12 +584,13 @@ internal class Program
 
             void RestoreDatabase(string sourcePath, string tempPath, bool restoreFromTemp)
             {
-                var filePath = Path.GetFileName(sourcePath);
-                var sourceBackupFilePath = PathGenerator.GetNextFreeFilePath(Path.Combine(temporaryDirectory, filePath), ".Backup");
-                if (!(System.IO.File.Exists(tempPath) & restoreFromTemp))
+                if (!restoreFromTemp || !System.IO.File.Exists(tempPath))
                 {
                     return;
                 }
+
+                var filePath = Path.GetFileName(sourcePath);
+                var sourceBackupFilePath = PathGenerator.GetNextFreeFilePath(Path.Combine(temporaryDirectory, filePath), ".Backup");
 
                 // backup current database
                 System.IO.File.Move(sourcePath, sourceBackupFilePath);
@@ -606,10 +598,7 @@ internal class Program
                 try
                 {
                     // replace current database with the temp database
-                    if (System.IO.File.Exists(tempPath) & restoreFromTemp)
-                    {
-                        System.IO.File.Move(tempPath, sourcePath);
-                    }
+                    System.IO.File.Move(tempPath, sourcePath);
                 }
                 catch (Exception e)
                 {

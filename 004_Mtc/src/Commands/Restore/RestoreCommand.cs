@@ -241,6 +241,7 @@ namespace Mtc.Commands.Restore
 					.Wait();
 
 				var entriesCount = screenshotsDirectoryEntries.Count;
+				var deviceRoot   = Path.TrimEndingDirectorySeparator(Path.GetFullPath(device.Path)) + Path.DirectorySeparatorChar;
 
 				foreach (var (screenshotEntry, i) in screenshotsDirectoryEntries.Select((x, i) => (x, i)))
 				{
@@ -250,7 +251,7 @@ namespace Mtc.Commands.Restore
 					{
 						var fileRelativePath = GetRelativeFileFullName(ScreenshotRoot, screenshotEntry.FullName);
 						var newPath          = Path.GetFullPath(Path.Combine(device.Path, fileRelativePath));
-						if (!newPath.StartsWith(Path.TrimEndingDirectorySeparator(Path.GetFullPath(device.Path)) + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+						if (!newPath.StartsWith(deviceRoot, StringComparison.Ordinal))
 						{
 							throw new IOException("Screenshot entry is outside the screenshots directory: " + screenshotEntry.FullName);
 						}
