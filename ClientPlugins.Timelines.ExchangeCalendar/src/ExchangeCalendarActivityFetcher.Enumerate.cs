@@ -18,8 +18,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar {
             for (var date = endDate; date >= startDate; date--) {
                 var events = ExchangeCalendarImporter.GetEvents(
                     exchangeCalendarTimeline,
-                    () => iTimelineEntityFactory.Create<Group>(timeline),
-                    () => iTimelineEntityFactory.Create<Activity>(timeline),
+                    () => timelineEntityFactory.Create<Group>(timeline),
+                    () => timelineEntityFactory.Create<Activity>(timeline),
                     WindowsDayStartShiftHelper.AsStartDateTime(date, dayStartShift),
                     WindowsDayStartShiftHelper.AsEndDateTime(date, dayStartShift),
                     calendarService,

@@ -22,8 +22,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar {
 
                             var activities = ExchangeCalendarImporter.GetEvents(
                                 exchangeCalendarTimeline,
-                                () => iTimelineEntityFactory.Create<Group>(timeline),
-                                () => iTimelineEntityFactory.Create<Activity>(timeline),
+                                () => timelineEntityFactory.Create<Group>(timeline),
+                                () => timelineEntityFactory.Create<Activity>(timeline),
                                 fromLocalTime,
                                 toLocalTime,
                                 calendarService,

@@ -5,15 +5,15 @@ using Finkit.ManicTime.Shared.AppSettings;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar {
     public partial class ExchangeCalendarDayViewLoader : IDayViewLoader {
-        public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalenderService, IPE iIpe, GlobalAppSettings globalAppSettings) {
+        public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalendarService, IPE ipe, GlobalAppSettings globalAppSettings) {
             appSettings = globalAppSettings;
-            calendarService = office365CalenderService;
-            iTimelineEntityFactory = timelineEntityFactory;
+            calendarService = office365CalendarService;
+            this.timelineEntityFactory = timelineEntityFactory;
             office365Credentials = credentials;
-            ipe = iIpe;
+            this.ipe = ipe;
         }
 
-        private readonly ITimelineEntityFactory iTimelineEntityFactory;
+        private readonly ITimelineEntityFactory timelineEntityFactory;
         private readonly Office365Credentials office365Credentials;
         private readonly Office365CalendarService calendarService;
         private readonly IPE ipe;

@@ -17,7 +17,7 @@ public static class ExchangeCalendarImporter
         Func<Activity> getNewActivity,
         DateTime from,
         DateTime to,
-        Office365CalendarService office365CalenderService,
+        Office365CalendarService office365CalendarService,
         Func<string, string> decryptPassword,
         TimeSpan dayStartShift
     )
@@ -30,7 +30,7 @@ public static class ExchangeCalendarImporter
 
         if(timeline.AccessToken != null)
         {
-            return GetEvents(getNewActivity, getNewGroup, (office365CalenderService.GetSelectedCalendarsWithItems(from.AddDays(-1), to.AddDays(1), timeline)).ToArrayAsync().Result, from, to, dayStartShift, office365CalenderService.GetTimezoneSetting(timeline).Result, timeline.SelectedCalendars.IsNullOrEmpty());
+            return GetEvents(getNewActivity, getNewGroup, office365CalendarService.GetSelectedCalendarsWithItems(from.AddDays(-1), to.AddDays(1), timeline).ToArrayAsync().Result, from, to, dayStartShift, office365CalendarService.GetTimezoneSetting(timeline).Result, timeline.SelectedCalendars.IsNullOrEmpty());
         }
 
         throw new Exception(Finkit.ManicTime.Common.Strings.ExchangeTimelineTypeAccessTokenMissing);
@@ -54,8 +54,8 @@ public static class ExchangeCalendarImporter
         foreach(CalendarWithItems calendarWithItems in calendars)
         {
             Group group = useDefaultCalendarGroup ?
-                getNewGroup!().SetDefaultDisplayForCalendar() :
-                getNewGroup!().SetDisplayForCalendar(calendarWithItems.Calendar.Name, calendarWithItems.Calendar.Color);
+                getNewGroup().SetDefaultDisplayForCalendar() :
+                getNewGroup().SetDisplayForCalendar(calendarWithItems.Calendar.Name, calendarWithItems.Calendar.Color);
 
             CalendarItem[] calendarItems = calendarWithItems.Items;
             for(int itemIndex = 0; itemIndex < calendarItems.Length; itemIndex++)
@@ -88,7 +88,7 @@ public static class ExchangeCalendarImporter
 
                 if(item.IsAllDay)
                 {
-                    activity.StartTime = new DateTimeOffset(@from);
+                    activity.StartTime = new DateTimeOffset(from);
                     activity.EndTime = new DateTimeOffset(to);
                     activity.IsActive = false;
                     activities.Add(activity);

@@ -12,7 +12,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
     {
         private readonly Office365Credentials _globalCredentials;
         private byte[] _serializedMsalV2TokenCache;
-        private const string ClientIdAuthority = "MsalV3";
+        private const string SerializedTokenCacheFormat = "MsalV3";
 
         public Office365Authentication(Office365Credentials globalCredentials)
         {
@@ -32,7 +32,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 .AcquireTokenInteractive(AuthenticationConstants.GraphScopes)
                 .ExecuteAsync(cancellationToken);
 
-            _globalCredentials.SetGlobalCredentials(authenticationResult, _serializedMsalV2TokenCache, ClientIdAuthority);
+            _globalCredentials.SetGlobalCredentials(authenticationResult, _serializedMsalV2TokenCache, SerializedTokenCacheFormat);
         }
 
         public async Task RefreshTokenSilentlyAsync(bool shouldAuthenticate, CancellationToken cancellationToken)
@@ -60,7 +60,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 var authenticationResult = await applicationMsal.AcquireTokenSilent(AuthenticationConstants.GraphScopes, accounts.FirstOrDefault())
                     .ExecuteAsync();
 
-                _globalCredentials.SetGlobalCredentials(authenticationResult, _serializedMsalV2TokenCache, ClientIdAuthority);
+                _globalCredentials.SetGlobalCredentials(authenticationResult, _serializedMsalV2TokenCache, SerializedTokenCacheFormat);
                 applicationMsal = null;
             }
             catch (Exception e)

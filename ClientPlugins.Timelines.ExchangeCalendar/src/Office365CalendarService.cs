@@ -106,12 +106,12 @@ public class Office365CalendarService
 
       if (timeline is not null)
       {
-        UpdateTimelineWithNewCredentialsAsync(timeline);
+        UpdateTimelineWithNewCredentials(timeline);
       }
     }
   }
 
-  private void UpdateTimelineWithNewCredentialsAsync(ExchangeCalendarTimeline timeline)
+  private void UpdateTimelineWithNewCredentials(ExchangeCalendarTimeline timeline)
   {
     timeline.AccessToken = _globCredentials.AccessToken;
     timeline.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(_globCredentials.ValidUntilUtc);

@@ -14,9 +14,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi {
 			baseBinding.Security.Mode = BasicHttpSecurityMode.Transport;
 			baseBinding.Security.Transport.ClientCredentialType = HttpClientCredentialType.Basic;
 			var endpoint = new EndpointAddress(address);
-			var _service = new Exchange365WS.ExchangeServicePortTypeClient(baseBinding, endpoint);
-			_service.ClientCredentials.UserName.UserName = username;
-			_service.ClientCredentials.UserName.Password = password;
+			var service = new Exchange365WS.ExchangeServicePortTypeClient(baseBinding, endpoint);
+			service.ClientCredentials.UserName.UserName = username;
+			service.ClientCredentials.UserName.Password = password;
 
 			var viewSpec = new Exchange365WS.CalendarViewType() {
 				StartDate = from,
@@ -28,7 +28,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi {
 			viewSpec.MaxEntriesReturnedSpecified = true;
 
 
-			var items = GetCalendarItems(_service, viewSpec);
+			var items = GetCalendarItems(service, viewSpec);
 			return items;
 		}
 

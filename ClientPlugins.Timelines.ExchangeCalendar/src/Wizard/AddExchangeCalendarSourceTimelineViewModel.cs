@@ -20,7 +20,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
     public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEditorWizardState>
     {
         private readonly ITimelineFactory timelineFactory;
-        private readonly Office365CalendarService office365CalenderService;
+        private readonly Office365CalendarService office365CalendarService;
         private readonly Office365Authentication authentication;
         private readonly Office365Credentials credentials;
         private bool refreshCredentialsAutomatically;
@@ -153,12 +153,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
         public AddExchangeCalendarSourceTimelineViewModel(ITimelineFactory timelineFactory,
             Office365Credentials credentials, Office365Authentication authentication,
-            Office365CalendarService office365CalenderService)
+            Office365CalendarService office365CalendarService)
         {
             this.timelineFactory = timelineFactory;
             this.credentials = credentials;
             this.authentication = authentication;
-            this.office365CalenderService = office365CalenderService;
+            this.office365CalendarService = office365CalendarService;
             Name = Translation.Current["Timelines/ExchangeCalendar"];
             Title = Translation.Current["Timelines/ExchangeCalendar"];
             UpdateInterval = "600";
@@ -228,7 +228,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
         private async Task GetCalendars()
         {
-            CalendarList = await office365CalenderService.GetCalendarViewModelItems();
+            CalendarList = await office365CalendarService.GetCalendarViewModelItems();
             var editedTimeline = (ExchangeCalendarTimeline) State.EditedTimeline;
             if (editedTimeline != null && editedTimeline.SelectedCalendars != null)
             {
@@ -248,7 +248,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 Application.Current.Dispatcher.Invoke(() =>
                 {
                     if (string.IsNullOrEmpty(UpdateInterval) ||
-                        !int.TryParse(UpdateInterval, out var updateIntervalVal))
+                        !int.TryParse(UpdateInterval, out _))
                     {
                         UpdateInterval = "600";
                     }
@@ -269,30 +269,30 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         {
             try
             {
-                var a = State.EditedTimeline == null
+                var timeline = State.EditedTimeline == null
                     ? (ExchangeCalendarTimeline) timelineFactory.Create("ExchangeCalendar", "ExchangeCalendar")
                     : (ExchangeCalendarTimeline) State.EditedTimeline;
                 if (State.EditedTimeline == null)
                 {
-                    a.SourceTypeName = "ExchangeCalendar";
+                    timeline.SourceTypeName = "ExchangeCalendar";
                 }
 
-                a.DisplayName = string.IsNullOrEmpty(Title) ? Translation.Current["Timelines/ExchangeCalendar"] : Title;
-                a.UpdateInterval = TimeSpan.FromSeconds(string.IsNullOrEmpty(UpdateInterval)
+                timeline.DisplayName = string.IsNullOrEmpty(Title) ? Translation.Current["Timelines/ExchangeCalendar"] : Title;
+                timeline.UpdateInterval = TimeSpan.FromSeconds(string.IsNullOrEmpty(UpdateInterval)
                     ? 600
                     : int.Parse(UpdateInterval));
-                a.Color = this.GetColorOrDefault();
-                a.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(credentials.ValidUntilUtc);
-                a.SerializedTokenCacheFormat = credentials.SerializedTokenCacheFormat;
-                a.AccessToken = credentials.AccessToken;
-                ((ConcurrentDictionary<string, object>) a.Properties).TryRemove("RemovedPropertyKey1", out _);
-                ((ConcurrentDictionary<string, object>) a.Properties).TryRemove("RemovedPropertyKey2", out _);
+                timeline.Color = GetColorOrDefault();
+                timeline.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(credentials.ValidUntilUtc);
+                timeline.SerializedTokenCacheFormat = credentials.SerializedTokenCacheFormat;
+                timeline.AccessToken = credentials.AccessToken;
+                ((ConcurrentDictionary<string, object>) timeline.Properties).TryRemove("RemovedPropertyKey1", out _);
+                ((ConcurrentDictionary<string, object>) timeline.Properties).TryRemove("RemovedPropertyKey2", out _);
                 if (credentials.SerializedTokenCache != null)
                 {
-                    a.SerializedTokenCache = credentials.SerializedTokenCache.Select(x => (int) x).ToArray();
+                    timeline.SerializedTokenCache = credentials.SerializedTokenCache.Select(x => (int) x).ToArray();
                 }
 
-                a.SourceAddress = "";
+                timeline.SourceAddress = "";
 
                 var selectedCalendars = CalendarList.Where(x => x.IsChecked).ToArray();
                 if (!selectedCalendars.Any())
@@ -306,15 +306,15 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 }
 
                 NoCalendarsSelectedMessageVisible = false;
-                a.SelectedCalendars = selectedCalendars.Select(x => x.Id).ToArray();
+                timeline.SelectedCalendars = selectedCalendars.Select(x => x.Id).ToArray();
 
                 if (State.EditedTimeline == null)
                 {
-                    State.AddTimeline(a);
+                    State.AddTimeline(timeline);
                 }
                 else
                 {
-                    State.UpdateTimeline(a);
+                    State.UpdateTimeline(timeline);
                 }
 
                 return true;
