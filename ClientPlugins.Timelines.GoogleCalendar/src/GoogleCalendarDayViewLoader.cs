@@ -35,12 +35,12 @@ public class GoogleCalendarDayViewLoader : IDayViewLoader
                 {
                     try
                     {
-                        onLoadComplete(new[]{timeline}.ToDictionary(_ => _, _ => new DayViewLoadResult(
+                        onLoadComplete(new[]{timeline}.ToDictionary(a => a, a => new DayViewLoadResult(
                             mGoogleCalendarImporter.GetEvents(
-                                ((GoogleCalendarTimeline) _).TimelineKey,
+                                ((GoogleCalendarTimeline) a).TimelineKey,
                                 () => mTimelineEntityFactory.Create<Group>(timeline),
                                 () => mTimelineEntityFactory.Create<Activity>(timeline),
-                                ((GoogleCalendarTimeline) _).CalendarsToShow,
+                                ((GoogleCalendarTimeline) a).CalendarsToShow,
                                 fromLocalTime,
                                 toLocalTime),
                             new Folder[0],
@@ -48,13 +48,13 @@ public class GoogleCalendarDayViewLoader : IDayViewLoader
                     }
                     catch (Exception timelineException)
                     {
-                        onLoadComplete(new[]{timeline}.ToDictionary(_ => _, _ => (DayViewLoadResult)null), timelineException);
+                        onLoadComplete(new[]{timeline}.ToDictionary(a => a, a => (DayViewLoadResult)null), timelineException);
                     }
                 }
             }
             catch (Exception ex)
             {
-                onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(_ => _, _ => (DayViewLoadResult)null), ex);
+                onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(a => a, a => (DayViewLoadResult)null), ex);
             }
         });
 }

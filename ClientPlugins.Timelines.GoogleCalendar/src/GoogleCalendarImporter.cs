@@ -20,7 +20,7 @@ public class GoogleCalendarImporter
         GoogleCalendarService googleCalendarService,
         GlobalAppSettings globalAppSettings)
     {
-        this.mGoogleCalendarService = googleCalendarService;
+        mGoogleCalendarService = googleCalendarService;
         mGlobalAppSettings = globalAppSettings;
     }
 

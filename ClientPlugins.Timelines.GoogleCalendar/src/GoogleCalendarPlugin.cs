@@ -38,8 +38,7 @@ public class GoogleCalendarPlugin
                 "Google Calendar",
                 tld =>
                     tld.TimelineType
-                        .GetDefaultDisplayName
-                        .Invoke()));
+                        .GetDefaultDisplayName()));
 
         timelineType.TimelineTypeSource.MasterPluginGuid = SourceTypeName;
         timelineType.GetFolderSelectors = (_, translator) => [("day", translator.GetTranslation("ManicTime.GoogleCalendar.Day")), ("calendar", translator.GetTranslation("ManicTime.GoogleCalendar.Calendar")), ("event", translator.GetTranslation("ManicTime.GoogleCalendar.Event"))];

@@ -13,8 +13,6 @@ using Google.Apis.Calendar.v3.Data;
 using Google.Apis.Services;
 using Google.Apis.Util.Store;
 using ManicTime.GoogleCalendar;
-using ColorConverter = System.Windows.Media.ColorConverter;
-using Color = System.Windows.Media.Color;
 using MediaColor = System.Windows.Media.Color;
 using SystemColor = System.Drawing.Color;
 using SolidColorBrush = System.Windows.Media.SolidColorBrush;
@@ -50,9 +48,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                 var scopes = new[] { CalendarService.Scope.CalendarReadonly };
 
                 // authorize calendar client
-                var credentials = await GoogleWebAuthorizationBroker.AuthorizeAsync(clientSecrets, scopes, timelineKey, cancellationToken, _fileDataStore).ConfigureAwait(false);
-
-                return credentials;
+                return await GoogleWebAuthorizationBroker.AuthorizeAsync(clientSecrets, scopes, timelineKey, cancellationToken, _fileDataStore).ConfigureAwait(false);
             }
             catch (ArgumentException)
             {
@@ -68,44 +64,38 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             }
 
             CalendarService calendarService =
-                await this.GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
-            CalendarEventGroup[] calendarEventForTimeLines = await GoogleApiService.GetCalendarEventsAsync(calendarService, from, to, calendarIds, CalendarColors).ConfigureAwait(false);
-
-            return calendarEventForTimeLines;
+                await GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
+            return await GoogleApiService.GetCalendarEventsAsync(calendarService, from, to, calendarIds, CalendarColors).ConfigureAwait(false);
         }
 
         private async Task<CalendarService> GetCalendarServiceAsync(string timelineKey)
         {
             UserCredential credentials = await GetCredentialsAsync(timelineKey, CancellationToken.None);
 
-            var service = new CalendarService(new BaseClientService.Initializer
+            return new CalendarService(new BaseClientService.Initializer
             {
                 HttpClientInitializer = credentials,
                 ApplicationName = Resources.GoogleCalendarApplicationName,
             });
-
-            return service;
         }
 
         public async Task<GoogleCalendarListItem[]> GetCalendarList(string timelineKey)
         {
-            CalendarService calendarService = await this.GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
+            CalendarService calendarService = await GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
 
-            var googleCalendarItems = (await GoogleApiService.GetCalendarListAsync(calendarService)).Items.Select(item => this.CreateGoogleCalendarListItem(item)).ToArray();
-
-            return googleCalendarItems;
+            return (await GoogleApiService.GetCalendarListAsync(calendarService)).Items.Select(CreateGoogleCalendarListItem).ToArray();
         }
 
         private async Task LoadColorsAsync(string timelineKey)
         {
-            CalendarService calendarService = await this.GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
+            CalendarService calendarService = await GetCalendarServiceAsync(timelineKey).ConfigureAwait(false);
 
-            this.CalendarColors = await GoogleApiService.GetColorsAsync(calendarService);
+            CalendarColors = await GoogleApiService.GetColorsAsync(calendarService);
         }
 
         private GoogleCalendarListItem CreateGoogleCalendarListItem(CalendarListEntry calendarListEntry)
         {
-            var listItem = new GoogleCalendarListItem
+            return new GoogleCalendarListItem
             {
                 IsChecked = false,
                 Summary = calendarListEntry.Summary,
@@ -113,8 +103,6 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                 Description = calendarListEntry.Description,
                 BackgroundColor = new SolidColorBrush(ConvertToManicColor(ColorHelper.ToArgb(calendarListEntry.BackgroundColor))),
             };
-
-            return listItem;
         }
 
         private MediaColor ConvertToManicColor(int color)

@@ -138,9 +138,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 		{
 			this.timelineFactory = timelineFactory;
 			this.googleCalendarService = googleCalendarService;
-			base.Name = Translation.Current["App_AddCalendarGoogle", Array.Empty<object>()];
-			Title = Translation.Current["App_AddCalendarGoogle", Array.Empty<object>()];
-			base.HelpTopic = WebTopics.HelpAddGoogleTimeline;
+			Name = Translation.Current["App_AddCalendarGoogle"];
+			Title = Translation.Current["App_AddCalendarGoogle"];
+			HelpTopic = WebTopics.HelpAddGoogleTimeline;
 			AuthorizeCommand = new DelegateCommand(Authorize);
 			ConnectionErrorHelpTopic = WebTopics.AuthenticationIssues;
 		}
@@ -151,7 +151,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 			bool isNewTimeline = State.EditedTimeline == null;
 			if (!isNewTimeline)
 			{
-				Title = ((!String.IsNullOrEmpty(State.EditedTimeline.DisplayName)) ? State.EditedTimeline.DisplayName : Translation.Current["App_AddCalendarGoogle", Array.Empty<object>()]);
+				Title = !String.IsNullOrEmpty(State.EditedTimeline.DisplayName) ? State.EditedTimeline.DisplayName : Translation.Current["App_AddCalendarGoogle"];
 				try
 				{
 					await GetCalendarListAsync();
@@ -258,16 +258,16 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 			{
 				googleCalendarTimeline = (GoogleCalendarTimeline)State.EditedTimeline;
 			}
-			googleCalendarTimeline.DisplayName = (string.IsNullOrEmpty(Title) ? Translation.Current["App_CalendarDefaultName", Array.Empty<object>()] : Title);
+			googleCalendarTimeline.DisplayName = string.IsNullOrEmpty(Title) ? Translation.Current["App_CalendarDefaultName"] : Title;
 			googleCalendarTimeline.UpdateInterval = TimeSpan.FromMinutes(ArrayResources.GetInt(6));
-			GoogleCalendarListItem[] array = (CalendarList ?? Array.Empty<GoogleCalendarListItem>()).Where(a => a.IsChecked).ToArray();
-			if (!array.Any())
+			GoogleCalendarListItem[] selectedCalendars = (CalendarList ?? Array.Empty<GoogleCalendarListItem>()).Where(a => a.IsChecked).ToArray();
+			if (!selectedCalendars.Any())
 			{
 				Error = new ArgumentException("Select at least one calendar to show events from");
 				ConnectionStatusVisible = true;
 				return false;
 			}
-			googleCalendarTimeline.CalendarsToShow = array.Select(b => b.Id).ToArray();
+			googleCalendarTimeline.CalendarsToShow = selectedCalendars.Select(b => b.Id).ToArray();
 			if (State.EditedTimeline == null)
 			{
 				State.AddTimeline(googleCalendarTimeline);
@@ -298,7 +298,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
 		private bool SaveTimelineOnUiThread()
 		{
-			return Application.Current.Dispatcher.Invoke(new Func<bool>(SaveTimeline));
+			return Application.Current.Dispatcher.Invoke(SaveTimeline);
 		}
 	}
 }
