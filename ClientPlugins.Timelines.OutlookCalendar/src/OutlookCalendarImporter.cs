@@ -137,7 +137,7 @@ public static class OutlookCalendarImporter
                         else
                         {
                             var groupName = subject;
-                            if (!outlookCalendarGroups.ContainsKey((groupName).ToLower()))
+                            if (!outlookCalendarGroups.ContainsKey(groupName.ToLower()))
                             {
                                 var g = getNewGroup();
                                 g.DisplayName = groupName;
@@ -147,7 +147,7 @@ public static class OutlookCalendarImporter
                                 outlookCalendarGroups.Add(groupName.ToLower(), g);
                             }
 
-                            activity.Group = outlookCalendarGroups[(groupName).ToLower()];
+                            activity.Group = outlookCalendarGroups[groupName.ToLower()];
                         }
 
                         activity.TooltipDescription =
