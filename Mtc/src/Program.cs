@@ -236,7 +236,7 @@ internal class Program
                         var command = CreateCommand(commandType);
                         if (command == null)
                         {
-                            return 1;
+                            return (int)CommandResultStatusCodes.Error;
                         }
 
                         commandResult = command.Execute(mtcStartupArguments.CommandArgs);

@@ -42,8 +42,7 @@ namespace Mtc.Commands.AddTag
         {
             try
             {
-                var executionContext = _executionContext.CancellationToken;
-                return ExecuteAsync(args, executionContext).Result;
+                return ExecuteAsync(args, _executionContext.CancellationToken).Result;
             }
             catch (AggregateException ex)
             {

@@ -68,7 +68,7 @@ Example:  mtc resetdb";
             }
         }
 
-        public async Task<CommandResult> ExecuteAsync(ResetDatabaseIdsCommandArguments a, CancellationToken cancellationToken)
+        public async Task<CommandResult> ExecuteAsync(ResetDatabaseIdsCommandArguments arguments, CancellationToken cancellationToken)
         {
             if (await ResetDatabaseIdsAsync(cancellationToken).ConfigureAwait(false))
             {

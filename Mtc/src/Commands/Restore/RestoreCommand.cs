@@ -9,20 +9,7 @@ using Finkit.ManicTime.Shared.Screenshots.Storage.Events;
 
 namespace Mtc.Commands.Restore
 {
-	[Command("Restores ManicTime database from backup", "Warning: ManicTime must not be running during restore\n\n" +
-	                                                    "Usage: mtc restore <backup file path> [/d:<db directory>] [/t:<temp directory>] [/c:<shell command>]\n" +
-	                                                    "                                      [/ca:<shell command args>] [/w:<process id list>]\n" +
-	                                                    "\n" +
-	                                                    "  <backup file path>       Backup file path\n" +
-	                                                    "  /d:<db directory>        Data directory\n" +
-	                                                    "                           If not set, default data directory will be used\n" +
-	                                                    "  /t:<temp directory>      Directory for temporary files\n" +
-	                                                    "                           If not set, data directory will be used\n" +
-	                                                    "  /w:<process id list>     Comma-separated id list of processes to wait\n" +
-	                                                    "  /c:<shell command>       Shell command to execute after restore\n" +
-	                                                    "  /ca:<shell command args> Shell command arguments\n" +
-	                                                    "\n" +
-	                                                    "Example:  mtc restore c:\\backup\\ManicTime.zip",
+	[Command(Info, Help,
 		null, "Restoring database...", false, false, new Type[] { typeof(ScreenshotStorageConfigurationService) })]
 	public class RestoreCommand : ICommand
 	{
@@ -78,8 +65,6 @@ namespace Mtc.Commands.Restore
 
 				var databasePath                = _executionContext.DatabasePath;
 				var reportsDatabasePath         = _executionContext.ReportsDatabasePath;
-				_                               = _executionContext.DatabaseDirectory;
-				_                               = _executionContext.TemporaryDirectory;
 				var temporaryDatabasePath       = _executionContext.TemporaryDatabasePath;
 				var temporaryReportsDatabasePath= _executionContext.TemporaryReportsDatabasePath;
 

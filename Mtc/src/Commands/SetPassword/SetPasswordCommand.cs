@@ -6,18 +6,7 @@ using Finkit.ManicTime.Shared.Logging;
 
 namespace Mtc.Commands.SetPassword
 {
-	[Command("Creates or removes password for ManicTime database", "Usage: mtc setpassword [/o:<old password>]\n" +
-	                                                               "                       [/p:<new password>]\n" +
-	                                                               "\n" +
-	                                                               "  /o:<old password>        Old database password\n" +
-	                                                               "                           Required if database is already password protected\n" +
-	                                                               "  /p:<new password>        New database password\n" +
-	                                                               "                           If not set, database password will be removed \n" +
-	                                                               "  /w:<process id list>     Comma-separated id list of processes to wait\n" +
-	                                                               "  /c:<shell command>       Shell command to execute after restore\n" +
-	                                                               "  /ca:<shell command args> Shell command arguments\n" +
-	                                                               "\n" +
-	                                                               "Example: mtc setpassword /p:password",
+	[Command(Info, Help,
 		null, "Setting password for database...", false, false, new Type[] { })]
 	public class SetPasswordCommand : ICommand
 	{

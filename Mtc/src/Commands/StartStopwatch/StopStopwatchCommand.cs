@@ -6,7 +6,7 @@ using Finkit.ManicTime.Shared.Logging;
 
 namespace Mtc.Commands.StartStopwatch
 {
-	[Command("Stops started stopwatch", "Usage: mtc stopstopwatch\n", null, "Stopping stopwatch...", true, false, new Type[] { }, CanCancel = true)]
+	[Command(Info, Help, null, "Stopping stopwatch...", true, false, new Type[] { }, CanCancel = true)]
 	public class StopStopwatchCommand : ICommand
 	{
 		public bool CanCancel                            => true;
@@ -59,7 +59,7 @@ namespace Mtc.Commands.StartStopwatch
 						return CommandResult.WaitForButtonThenClose(CommandResultStatusCodes.Error);
 					}
 
-					await StopTagAsync(cancellationToken).ConfigureAwait(false);
+					await StopStopwatchAsync(cancellationToken).ConfigureAwait(false);
 					result = CommandResult.WaitForButtonThenClose(CommandResultStatusCodes.Success);
 				}
 				catch (OperationCanceledException ocex) when (ocex.CancellationToken == cancellationToken)
@@ -90,7 +90,7 @@ namespace Mtc.Commands.StartStopwatch
 			return result;
 		}
 
-		private async Task StopTagAsync(CancellationToken cancellationToken)
+		private async Task StopStopwatchAsync(CancellationToken cancellationToken)
 		{
 			await _messageClient.SendAsync(new MtcStopStopwatchRequest(), true, cancellationToken).ConfigureAwait(false);
 		}
