@@ -103,7 +103,7 @@ namespace Plugins.BluebeamRevu
 
         private void UpdateRecentFilesList(int productMajorVersion)
         {
-            var fileInfo = new FileInfo(this.GetRecentFilesJsonPath(productMajorVersion));
+            var fileInfo = new FileInfo(this.GetRecentFilesPath(productMajorVersion));
             if (!fileInfo.Exists)
             {
                 if (!this.recentFilesMap.ContainsKey(productMajorVersion))
@@ -146,17 +146,15 @@ namespace Plugins.BluebeamRevu
 
         private DocumentInfo GetDocumentInfo(CachedDocument record)
         {
-            var documentInfo = new DocumentInfo
+            return new DocumentInfo
             {
                 DocumentGroupName = record.FileName,
                 DocumentName = Path.Combine(record.Folder, record.FileName),
                 DocumentType = RevuDocumentType
             };
-
-            return documentInfo;
         }
 
-        private string GetRecentFilesJsonPath(int productMajorVersion)
+        private string GetRecentFilesPath(int productMajorVersion)
         {
             var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
             return Path.Combine(Path.Combine(appData, $"{RevuFolderPrefix}{productMajorVersion}"), RecentFilesFileName);
