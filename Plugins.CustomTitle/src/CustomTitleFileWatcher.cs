@@ -17,14 +17,14 @@ namespace Plugins.CustomTitle
         private readonly string path;
         private readonly string filter;
         private readonly string watchedDirectory;
-        private readonly string gradparentDirectory;
+        private readonly string grandparentDirectory;
 
         public CustomTitleFileWatcher(string path)
         {
             this.path = path;
             this.filter = Path.GetFileName(path);
             this.watchedDirectory = Path.GetDirectoryName(path);
-            this.gradparentDirectory = Path.GetDirectoryName(this.watchedDirectory);
+            this.grandparentDirectory = Path.GetDirectoryName(this.watchedDirectory);
         }
 
         public void Start()
@@ -46,7 +46,7 @@ namespace Plugins.CustomTitle
                     watcherFile.EnableRaisingEvents = true;
 
                     // directory watcher
-                    watcherDirectory = new FileSystemWatcher(gradparentDirectory);
+                    watcherDirectory = new FileSystemWatcher(grandparentDirectory);
                     watcherDirectory.IncludeSubdirectories = false;
                     watcherDirectory.Renamed += DirectoryFileSystemWatcherEvent;
                     watcherDirectory.EnableRaisingEvents = true;

@@ -212,12 +212,11 @@ namespace Plugins.CustomTitle
         private bool GetMatch(string windowTitle, string matchPattern, string replacement, out string replacedPattern)
         {
             var i = 0;
-            string result = Regex.Replace(windowTitle, matchPattern, m =>
+            replacedPattern = Regex.Replace(windowTitle, matchPattern, m =>
             {
                 i++;
                 return m.Result(replacement);
             });
-            replacedPattern = result;
             return i > 0;
         }
 
@@ -303,8 +302,7 @@ namespace Plugins.CustomTitle
         {
             if (source.Length > index)
             {
-                var temp = source[index];
-                var item = temp?.Trim();
+                var item = source[index]?.Trim();
                 if (item != null && !string.IsNullOrEmpty(item))
                     return item;
             }
