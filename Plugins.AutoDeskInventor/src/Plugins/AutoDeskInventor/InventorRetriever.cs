@@ -14,7 +14,7 @@ namespace Plugins.AutoDeskInventor;
 [DocumentRetreiver(DocumentCacheOption = DocumentCacheOption.PerProcess)]
 public class InventorRetriever : DocumentRetreiverBase
 {
-    private const uint ComErrorCode = 0x8001000A;
+    private const uint RpcServerCallRetryLater = 0x8001000A;
     protected override bool CheckForProcess(ApplicationInfo application)
     {
         return string.Equals(application.ProcessName, StringTable.GetString(35582), StringComparison.OrdinalIgnoreCase);
@@ -61,7 +61,7 @@ public class InventorRetriever : DocumentRetreiverBase
             }
             return documentInfo;
         }
-        catch (COMException exception) when ((uint)exception.ErrorCode == ComErrorCode)
+        catch (COMException exception) when ((uint)exception.ErrorCode == RpcServerCallRetryLater)
         {
             // Inventor is busy: answer with the last document known for this process
             lock (documents)
