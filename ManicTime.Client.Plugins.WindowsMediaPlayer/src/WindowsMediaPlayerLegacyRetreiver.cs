@@ -45,13 +45,11 @@ public class WindowsMediaPlayerLegacyRetreiver : IDocumentRetreiver
         if (fullText is null || !TimeSpan.TryParse(fullText, out _))
             return null;
 
-        var info = new DocumentInfo()
+        return new DocumentInfo()
         {
             DocumentGroupName = fullText,
             DocumentName = fullText,
             DocumentType = Resources.MediaPlaying,
         };
-
-        return info;
     }
 }
